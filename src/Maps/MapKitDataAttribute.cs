@@ -1,0 +1,6 @@
+using System;
+
+namespace JJKCards.Maps;
+
+[AttributeUsage(AttributeTargets.Class)]
+internal sealed class MapKitDataAttribute : Attribute { }
