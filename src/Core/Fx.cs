@@ -200,10 +200,10 @@ namespace JJKCards.Core
 
         // Generic one-shot sprite animation: grows from fromScale to toScale while fading,
         // then destroys itself.
-        internal static FxSprite Spawn(Sprite sprite, Vector2 at, float angle, float fromScale, float toScale, Color color, float life, int order)
+        internal static FxSprite Spawn(Sprite sprite, Vector2 at, float angle, float fromScale, float toScale, Color color, float life, int layer)
         {
             if (sprite == null) return null;
-            var sr = MakeSprite("JJK_Fx", sprite, color, order);
+            var sr = MakeSprite("JJK_Fx", sprite, color, layer);
             sr.transform.position = new Vector3(at.x, at.y, 0f);
             sr.transform.rotation = Quaternion.Euler(0f, 0f, angle);
             var fx = sr.gameObject.AddComponent<FxSprite>();
@@ -233,13 +233,13 @@ namespace JJKCards.Core
         }
 
         // Quick slash that snaps open along its own angle and fades.
-        internal static void Slash(Vector2 at, float angle, float length, Color color, float life, int order = 18)
+        internal static void Slash(Vector2 at, float angle, float length, Color color, float duration, int order = 18)
         {
             var sr = MakeSprite("JJK_Slash", SlashSprite, color, order);
             sr.transform.position = new Vector3(at.x, at.y, 0f);
             sr.transform.rotation = Quaternion.Euler(0f, 0f, angle);
             var fx = sr.gameObject.AddComponent<FxSlash>();
-            fx.Init(sr, length, color, life);
+            fx.Init(sr, length, color, duration);
         }
 
         // Beam between two points that narrows and fades.

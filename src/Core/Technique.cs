@@ -120,7 +120,7 @@ namespace JJKCards.Core
         }
 
         // setFlying: how long the victim counts as flying after the knockback.
-        internal void HitPlayer(Player target, Vector2 dir, float damage, float knockback, float setFlying = 0.25f)
+        internal void HitPlayer(Player target, Vector2 dir, float damage, float knockback = 0f, float setFlying = 0.25f)
         {
             if (target == null || target.data == null || target.data.dead) return;
             HealthHandler hh = target.data.healthHandler;
@@ -168,19 +168,20 @@ namespace JJKCards.Core
     {
         private static readonly System.Reflection.FieldInfo VelocityField = HarmonyLib.AccessTools.Field(typeof(PlayerVelocity), "velocity");
 
-        internal static void Send(Player target, Vector2 velocity, float flying = 0.5f, bool unpin = false)
+        internal static void Send(Player target, Vector2 velocity, float flying = 0.5f, bool unpin = false, float inputLock = 0f)
         {
             if (target == null) return;
-            RPCA_JJKLaunch(target.playerID, velocity.x, velocity.y, flying, unpin);
-            if (Players.Networked) NetworkingManager.RPC_Others(typeof(Launch), nameof(RPCA_JJKLaunch), target.playerID, velocity.x, velocity.y, flying, unpin);
+            RPCA_JJKLaunch(target.playerID, velocity.x, velocity.y, flying, unpin, inputLock);
+            if (Players.Networked) NetworkingManager.RPC_Others(typeof(Launch), nameof(RPCA_JJKLaunch), target.playerID, velocity.x, velocity.y, flying, unpin, inputLock);
         }
 
         [UnboundRPC]
-        public static void RPCA_JJKLaunch(int playerID, float vx, float vy, float flying, bool unpin)
+        public static void RPCA_JJKLaunch(int playerID, float vx, float vy, float flying, bool unpin, float inputLock)
         {
             Player p = Players.ById(playerID);
             if (p == null || p.data == null || p.data.dead) return;
             if (unpin) Pin.Release(p);
+            if (inputLock > 0f) InputLock.Set(p, "launch", inputLock);
             if (!Players.IsLocal(p.data)) return;
             if (p.data.block != null && p.data.block.IsBlocking()) return;
             try

@@ -80,7 +80,7 @@ namespace JJKCards.Kits
         private void Draw()
         {
             bool vis = data != null && !data.dead && Core.BodyVisibility.Visible(player);
-            if (!figTried && vis) { figTried = true; fig = JJKCards.Shiki.ShikiFigure.Create("rika"); fig?.Play("appear", 0f, nice: true); }
+            if (!figTried && vis) { figTried = true; fig = JJKCards.Shiki.ShikiFigure.Create("rika"); fig?.Play("appear", 0f, restart: true); }
             if (fig != null) { DrawFigure(vis); return; }
             if (shade == null)
             {
@@ -105,7 +105,7 @@ namespace JJKCards.Kits
 
         private void DrawFigure(bool vis)
         {
-            if (vis && !fig.Shown) fig.Play("appear", 0f, nice: true);
+            if (vis && !fig.Shown) fig.Play("appear", 0f, restart: true);
             fig.SetShown(vis);
             float dt = Time.deltaTime;
             if (lunge > 0f) lunge -= dt;
@@ -115,7 +115,7 @@ namespace JJKCards.Kits
             if (lunge > 0f) pos += lungeDir * 2.5f * Mathf.Sin(lunge / 0.25f * Mathf.PI);
             float dir = lunge > 0f && Mathf.Abs(lungeDir.x) > 0.05f ? Mathf.Sign(lungeDir.x) : -aim;
             var pl = fig.Playing;
-            if (pl != "appear" && pl != "strike" || fig.Done) fig.Play("idle", nice: false);
+            if (pl != "appear" && pl != "strike" || fig.Done) fig.Play("idle", restart: false);
             fig.Place(pos + new Vector2(0f, -0.35f), dir, 0.9f);
             fig.Tick(dt);
         }

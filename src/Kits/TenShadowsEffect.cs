@@ -63,8 +63,8 @@ namespace JJKCards.Kits
 
         // --- Target search ------------------------------------------------------------
 
-        /// <summary>Nearest living enemy in range; needSight requires an unblocked terrain line; skipHR skips Heavenly Restriction; insideOf limits it to a domain's area.</summary>
-        internal static Player NearestEnemy(Player owner, Vector2 from, float range, bool needSight, bool skipHR, DomainField insideOf = null)
+        /// <summary>Nearest living enemy in range; mustSee requires an unblocked terrain line; requireHit skips Heavenly Restriction; ownField limits it to a domain's area.</summary>
+        internal static Player NearestEnemy(Player owner, Vector2 from, float range, bool mustSee = false, bool requireHit = false, DomainField ownField = null)
         {
             Player best = null;
             var bestDist = range < float.MaxValue ? range * range : float.MaxValue;
@@ -73,11 +73,11 @@ namespace JJKCards.Kits
             {
                 if (p == null || p == owner || p.data == null || p.data.dead) continue;
                 if (p.teamID == owner.teamID || !p.gameObject.activeInHierarchy) continue;
-                if (skipHR && HeavenlyRestrictionEffect.Has(p)) continue;
-                if (insideOf != null && !insideOf.Contains(p)) continue;
+                if (requireHit && HeavenlyRestrictionEffect.Has(p)) continue;
+                if (ownField != null && !ownField.Contains(p)) continue;
                 var d = ((Vector2)p.transform.position - from).sqrMagnitude;
                 if (d > bestDist) continue;
-                if (needSight && Blocked(from, p.transform.position, owner.transform.root, p.transform.root)) continue;
+                if (mustSee && Blocked(from, p.transform.position, owner.transform.root, p.transform.root)) continue;
                 bestDist = d;
                 best = p;
             }
@@ -116,7 +116,7 @@ namespace JJKCards.Kits
         internal static Technique TechOf(Player caster)
         {
             if (caster == null) return null;
-            var t = caster.GetComponent<TenShadowsEffect>();
+            Technique t = caster.GetComponent<TenShadowsEffect>();
             if (t == null) t = caster.GetComponent<DomainEffect>();
             return t;
         }

@@ -128,7 +128,7 @@ public class ToadTongueFx : MonoBehaviour
         fx.fig = Shiki.ShikiFigure.Create("toad", null, 20, go.transform);
         if (fx.fig != null)
         {
-            fx.fig.Play("lash", 0f, loop: true);
+            fx.fig.Play("lash", 0f, restart: true);
             fx.mouthAnchor = fx.fig.D.AnchorIndex("mouth");
         }
         else

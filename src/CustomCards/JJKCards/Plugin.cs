@@ -1172,7 +1172,7 @@ namespace JJKCards
                 if (!Path.GetFileName(dir).Contains("-"))
                     dir = Path.Combine(BepInEx.Paths.PluginPath, "dalvovik-JJKCards");
                 Directory.CreateDirectory(dir);
-                ScrambleMap.Write(Path.Combine(dir, "scramble_crossing.map"));
+                ScrambleMap.Write(Path.Combine(dir, "scramble_crossing_v2.map"));
             }
             catch (Exception e)
             {

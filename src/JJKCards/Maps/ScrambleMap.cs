@@ -20,6 +20,9 @@ namespace JJKCards.Maps
 
         internal static void Write(string path)
         {
+            byte[] bytes = Build();
+            if (System.IO.File.Exists(path) && Same(System.IO.File.ReadAllBytes(path), bytes)) return;
+            System.IO.File.WriteAllBytes(path, bytes);
         }
 
         static bool Same(byte[] a, byte[] b)

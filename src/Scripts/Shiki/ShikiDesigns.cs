@@ -99,7 +99,7 @@ namespace JJKCards.Shiki
     {
         /// <summary>Null when the design is unknown or its art is missing: callers keep
         /// the previous plain-sprite behaviour.</summary>
-        internal static ShikiFigure Create(string key, string variant, int sortingOrder,
+        internal static ShikiFigure Create(string key, string variant = null, int sortingOrder = 10,
                                            Transform parent = null)
         {
             ShikiDesign d = ShikiDesigns.Get(key);

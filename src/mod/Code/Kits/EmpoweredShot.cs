@@ -26,6 +26,7 @@ public abstract class EmpoweredShot : Technique, IPointReset
     protected abstract Color GlowColor { get; }
     /// <summary>Network identity for the recharge sync.</summary>
     protected abstract int ShotKind { get; }
+    internal enum Kind { Meteor = 1, Sword = 2, WorldSlash = 4, Uzumaki = 8 }
 
     internal abstract void OnEmpoweredHit(Player target, Vector2 point, Vector2 vel);
 

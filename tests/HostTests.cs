@@ -1,0 +1,46 @@
+// The start (B1, B5): the plug-in loads as BepInEx loads it, builds its cards and keeps its settings.
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnboundLib.Cards;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class HostTests
+{
+    public HostTests() { Host.Echo = false; Host.NewMatch(); }
+
+    [Fact]
+    public void PluginBuildsEightySixCardsWithDistinctTitles()
+    {
+        var titles = CardRegistry.Cards.Select(c => c.cardName).ToList();
+        Assert.Equal(86, titles.Count);
+        Assert.Equal(86, titles.Distinct().Count());
+    }
+
+    static void ResetIfOutdated() => AccessTools.Method(typeof(JJKCards.Plugin), "ResetConfigIfOutdated").Invoke(Host.Plugin, null);
+
+    [Fact]
+    public void OutdatedConfigIsResetOrMoved()
+    {
+        var cfg = Host.Plugin.Config;
+        var version = (ConfigEntry<int>)cfg[new ConfigDefinition("Meta", "ConfigVersion")];
+        var tuned = cfg.Keys.First(k => k.Section != "Meta" && cfg[k].BoxedValue is float);
+        var ratio = JJKCards.Plugin.RatioBonus;
+
+        version.Value = 11;
+        cfg[tuned].BoxedValue = (float)cfg[tuned].DefaultValue + 5f;
+        ResetIfOutdated();
+        Assert.Equal(cfg[tuned].DefaultValue, cfg[tuned].BoxedValue);
+        Assert.Equal(13, version.Value);
+
+        version.Value = 12;
+        cfg[tuned].BoxedValue = (float)cfg[tuned].DefaultValue + 5f;
+        ratio.Value = 0.7f;
+        ResetIfOutdated();
+        Assert.Equal((float)ratio.DefaultValue, ratio.Value);
+        Assert.NotEqual(cfg[tuned].DefaultValue, cfg[tuned].BoxedValue);
+        cfg[tuned].BoxedValue = cfg[tuned].DefaultValue;
+    }
+}
