@@ -60,6 +60,8 @@ public static class Host
             new HarmonyMethod(typeof(Host), nameof(Before)), new HarmonyMethod(typeof(Host), nameof(AfterHeal)));
         harmony.Patch(AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.RPCA_Die)), postfix: new HarmonyMethod(typeof(Host), nameof(AfterDie)));
         harmony.Patch(AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.RPCA_Die_Phoenix)), postfix: new HarmonyMethod(typeof(Host), nameof(AfterDie)));
+        var keys = Plugin.Config.Keys;
+        Say($"config {Plugin.Config.ConfigFilePath}: {keys.Count} entries in {keys.Select(k => k.Section).Distinct().Count()} sections");
         StandInLoop.Frame();
         Say($"{CardRegistry.Cards.Count} cards built");
     }

@@ -100,7 +100,7 @@ public class PlayerCollision : MonoBehaviour
     private bool Cast(Vector2 from, Vector2 dir, float dist, out float at, out Vector2 normal)
     {
         at = dist; normal = Vector2.zero;
-        int n = Physics2D.CircleCastNonAlloc(from, radius, dir, Hits, dist, (int)mask);
+        int n = Physics2D.CircleCastNonAlloc(from, radius - 2f * Skin, dir, Hits, dist, (int)mask); // a body resting on a surface is not inside it
         bool found = false;
         for (int i = 0; i < n; i++)
         {
