@@ -7,10 +7,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class HostTests
+public class HostTests : MatchTest
 {
-    public HostTests() { Host.Echo = false; Host.NewMatch(); }
-
     [Fact]
     public void PluginBuildsEightySixCardsWithDistinctTitles()
     {
