@@ -71,13 +71,16 @@ public static class Host
     {
         if (___data != null && ___data.health < __state)
             Say($"{Name(___data.player)} takes {__state - ___data.health:0.#} from {Name(damagingPlayer)} (HP {___data.health:0.#}/{___data.maxHealth:0})");
+        SayDeaths();
     }
     static void AfterHeal(CharacterData ___data, float __state)
     {
         if (___data != null && ___data.health > __state)
             Say($"{Name(___data.player)} heals {___data.health - __state:0.#} (HP {___data.health:0.#}/{___data.maxHealth:0})");
     }
-    static void AfterDie(CharacterData ___data) => Say($"{Name(___data?.player)} dies");
+    static readonly List<string> deaths = new List<string>();   // said after the damage that killed
+    static void AfterDie(CharacterData ___data) => deaths.Add($"{Name(___data?.player)} dies");
+    static void SayDeaths() { foreach (var d in deaths) Say(d); deaths.Clear(); }
 
     // A new match: the scene is loaded again (only kept objects stay), then camera, floor, draft and two
     // players; the game-start hooks run.
@@ -106,7 +109,7 @@ public static class Host
 
     public static void SetMap(Map map)
     {
-        var mm = MapManager.instance ?? new GameObject("MapManager").AddComponent<MapManager>();
+        var mm = MapManager.instance != null ? MapManager.instance : new GameObject("MapManager").AddComponent<MapManager>();
         if (mm.currentMap?.Map != null && mm.currentMap.Map != map) UnityEngine.Object.Destroy(mm.currentMap.Map.gameObject);
         mm.currentMap = new MapWrapper { Map = map };
     }
@@ -126,6 +129,7 @@ public static class Host
 
     static void Watch()
     {
+        SayDeaths();
         foreach (var p in PlayerManager.instance.players)
         {
             bool now = p.data.input.stunnedInput;
@@ -174,6 +178,18 @@ public static class Host
             case "roll":
                 var hand = CardChoice.instance.DealHand(p.playerID);
                 Say($"{Name(p)} is dealt: " + string.Join(" | ", hand.Select(c => c.GetComponent<CardInfo>().cardName)));
+                StandInLoop.Frame();   // the shown cards start: CustomCard.Start draws each (text fit, corner tag)
+                Func<Transform, string> text = t => { var x = t.GetComponent<TMPro.TextMeshProUGUI>(); return $"{x.text} ({x.fontSize:0.#})"; };
+                foreach (var c in hand)
+                {
+                    foreach (var b in c.GetComponentsInChildren<MonoBehaviour>(true)) seen.Add(b.GetInstanceID());   // a shown card is no effect
+                    var d = c.GetComponentInChildren<CardInfoDisplayer>();
+                    var rows = d.grid.transform.Cast<Transform>().Where(r => r.gameObject.activeSelf && r.childCount == 2).Select(r => text(r.GetChild(0)) + " " + text(r.GetChild(1)));
+                    var label = c.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).FirstOrDefault(t => t.name == "ModNameText");
+                    var tag = label?.transform.Find("DalvovikCornerTag/Tag");
+                    Say($"  {text(d.nameText.transform)} · {text(d.effectText.transform)} · {string.Join(", ", rows)} · "
+                        + (tag != null ? "tag " + tag.GetComponent<TMPro.TextMeshProUGUI>().text : "label " + label?.text));
+                }
                 Wait(1f);
                 break;
             case "at":
@@ -187,6 +203,7 @@ public static class Host
                 break;
             case "shoot": Tap(p, (i, v) => i.fireHeld = v); break;
             case "block": Tap(p, (i, v) => i.blockHeld = v); break;
+            case "cast": p.data.input.fireHeld = true; Wait(1f / 60f); Tap(p, (i, v) => i.blockHeld = v); p.data.input.fireHeld = false; Wait(1f / 60f); break; // block while fire is held (domain cast)
             case "jump": Tap(p, (i, v) => i.jumpHeld = v); break;
             case "hold":
                 p.data.input.fireHeld = true;
@@ -201,10 +218,12 @@ public static class Host
                 break;
             case "wait": Wait(F(w[1])); break;
             case "point":
+                var mapSpawns = MapManager.instance.currentMap.Map.GetComponentsInChildren<MapSpawn>().OrderBy(s => s.Id).ToArray(); // a loaded map's own spawns
                 foreach (var q in PlayerManager.instance.players)
                 {
                     q.data.healthHandler.Revive();
-                    q.transform.position = Spawns[q.playerID % 2];
+                    q.transform.position = mapSpawns.Length > 0 ? mapSpawns[q.playerID % mapSpawns.Length].transform.position : (Vector3)Spawns[q.playerID % 2];
+                    q.GetComponent<PlayerCollision>().IgnoreWallForFrames(1);
                     Vel(q) = Vector2.zero;
                 }
                 Say("new point");

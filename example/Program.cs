@@ -11,7 +11,6 @@ public static class Program
         var lines = File.ReadAllLines(args[0]);
         Host.NewMatch();
         foreach (var line in lines) Host.Run(line);
-        Host.Run("status");
         return 0;
     }
 }

@@ -454,7 +454,7 @@ namespace JJKCards.Kits
                         if (!loggedCarve) { loggedCarve = true; Plugin.Log?.LogInfo(
                             "Hollow Purple crater on '" + foe.Go.name + "': " + n + " piece(s) carved."); }
                         // Nothing left to carve here - clear it outright.
-                        if (n <= 0) Erase(foe.Go);
+                        if (n <= 0 && foe.Go.GetComponent<Terrain.DalvovikCarvedPiece>() == null) Erase(foe.Go);
                     }
                 }
                 doomed.RemoveAt(i);

@@ -65,6 +65,7 @@ public class PlayerCollision : MonoBehaviour
         bool grounded = false, wall = false;
         PlayerVelocity pv = data != null ? data.playerVel : null;
         if (ignoreWallFrames > 0) { ignoreWallFrames--; start = end; }
+        else { Vector2 fix = Depenetration(start); start += fix; end += fix; }
         for (int i = 0; i < 4; i++)
         {
             Vector2 delta = end - start;
@@ -93,6 +94,26 @@ public class PlayerCollision : MonoBehaviour
         }
         data.isWallGrab = wall && !grounded;
         if (data.isWallGrab) data.sinceWallGrab = 0f;
+    }
+
+    // A body left inside a collider (moved there with walls ignored) is put back out the shortest of eight ways,
+    // as the physics' depenetration would; a sweep from inside would otherwise stop every move.
+    private Vector2 Depenetration(Vector2 p)
+    {
+        float r = radius - 2f * Skin, best = float.MaxValue;
+        Vector2 fix = Vector2.zero;
+        bool inside = false;
+        foreach (Collider2D c in Physics2D.OverlapCircleAll(p, r, (int)mask))
+            inside |= !c.isTrigger && c.GetComponentInParent<Player>() == null && c.GetComponentInParent<ProjectileHit>() == null;
+        if (!inside) return fix;
+        for (int k = 0; k < 8; k++)
+        {
+            Vector2 d = new Vector2(Mathf.Cos(k * Mathf.PI / 4f), Mathf.Sin(k * Mathf.PI / 4f));
+            if (!Cast(p + d * 2f * radius, -d, 2f * radius, out float at, out _) || at <= 0f) continue;
+            float depth = 2f * radius - at + Skin;
+            if (depth < best) { best = depth; fix = d * depth; }
+        }
+        return fix;
     }
 
     // Nearest solid, non-player, non-bullet collider along the sweep. A sweep that starts inside
