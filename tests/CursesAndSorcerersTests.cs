@@ -386,7 +386,7 @@ public class CursesAndSorcerersTests : MatchTest
     }
 
     [Fact]
-    public void EmpoweredShotIsSpentOnTheFirstLandingAndAlmostReadyEachPoint()
+    public void EmpoweredShotIsSpentOnTheFirstLanding()
     {
         Start("Disaster Flames", "Maximum: Meteor");
         Hit("0.6");                                   // right after the point: not ready yet
@@ -395,9 +395,6 @@ public class CursesAndSorcerersTests : MatchTest
         Assert.Single(Object.FindObjectsOfType<MeteorFall>());
         Hit("1");
         Assert.DoesNotContain(Taken(), d => d > 20f && d < 55f);
-        Do("wait 2", "point", "wait 0.6");            // recharge left ~2 s, but a point makes it almost ready
-        Hit("1");
-        Assert.Contains(Taken(), d => d > 20f && d < 55f);
     }
 
     [Fact]

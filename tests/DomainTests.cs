@@ -1,5 +1,6 @@
 // The domain system (B7), its counters (B8) and the ungated cards (A5); 100,000 Kiloton Nuke is the domain:
 // 2.4 s, a 6-damage pulse every 0.3 s once live (8 pulses), a 45-damage detonation when it closes.
+using System.Linq;
 using JJKCards.Core;
 using JJKCards.Kits;
 using Xunit;
@@ -175,7 +176,9 @@ public class DomainTests : MatchTest
         Open("Falling Blossom");
         Do("wait 3");
         Assert.Equal(100f - 5 * 6f - 45f, HP(P2), 1);           // pulses at 0.3, 1.2 and 2.1 s countered
-        Assert.Equal(100f - 3 * 12f, HP(P1), 1);
+        var back = Host.Events.Where(e => e.Contains("P1 takes")).ToList();
+        Assert.InRange(back.Count, 2, 3);                      // 12 back per counter; the first may meet the caster's own cast block
+        Assert.All(back, e => Assert.Contains("takes 12 from P2", e));
         Host.NewMatch();
         Do("card 1 Pure Love", "card 2 Falling Blossom", "point", "aim 2 -6 1", "shoot 2", "wait 0.5");
         Assert.Equal(100f - 45f * 0.85f, HP(P2), 1);            // technique hits -15%
@@ -197,8 +200,13 @@ public class DomainTests : MatchTest
     {
         Do("card 1 Ratio Technique", "point");
         P2.data.maxHealth = P2.data.health = 400f;
-        for (int i = 0; i < 3; i++) Do("at 2 0 0.5", "aim 1 0 1", "shoot 1", "wait 1");
+        void Hit(string wait) => Do("at 2 0 0.5", "aim 1 0 1", "shoot 1", "wait " + wait);
+        Hit("1"); Hit("1");
+        Assert.Equal(400f - 2 * 55f, HP(P2), 1);
+        Hit("2.5");                                             // the third hit, then the gun reloads
         Assert.Equal(400f - 4 * 55f, HP(P2), 1);
+        Hit("4.5"); Hit("1"); Hit("1");
+        Assert.Equal(180f - 3 * 55f, HP(P2), 1);                // a gap past the 4 s window starts the count again
     }
 
     [Fact]
@@ -222,7 +230,11 @@ public class DomainTests : MatchTest
     [Fact]
     public void PureLoveStrikesBackAfterFortyDamageTaken()
     {
-        Do("card 2 Pure Love", "point", "aim 1 6 1", "shoot 1", "wait 0.5");
+        Do("card 2 Pure Love", "point", "aim 1 6 1");
+        P1.data.weaponHandler.gun.damage = 0.6f;                // 33 a hit
+        Do("shoot 1", "wait 0.5");
+        Assert.Equal(100f, HP(P1));                             // 33 taken: not yet
+        Do("at 2 6 0.5", "shoot 1", "wait 0.5");
         Assert.Equal(100f - 45f, HP(P1), 1);
         Assert.True(Pos(P1).x < -8f);
     }

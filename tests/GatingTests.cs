@@ -166,17 +166,8 @@ public class GatingTests : MatchTest
         Do("card 1 World-Cutting Slash", "aim 1 6 0.5", "shoot 1", "point", "wait 0.6", "shoot 1", "wait 0.3");
         Assert.Equal(2, Host.Events.Count(e => e.Contains("takes 45 from P1")));
 
-        // Hollow Purple is once per point (a domain charges meanwhile): the second long hold fires Red, the next point rearms it
-        Do("card 1 Infinity", "card 1 Blue", "card 1 Red", "card 1 Hollow Purple", "card 1 Unlimited Void", "aim 1 -6 30");
-        int Purples() => Host.Events.Count(e => e.Contains("PurpleOrb"));
-        Do("hold 1 1.6", "wait 0.5");
-        Assert.Equal(1, Purples());
-        Do("hold 1 1.6", "wait 0.5");
-        Assert.Equal(1, Purples());
-        Do("point", "hold 1 1.6");
-        Assert.Equal(2, Purples());
-
-        // the new point removes the sphere still in flight and ends an open domain
+        // the new point removes the sphere still in flight and ends an open domain (Purple's rearm: GojoNaobitoTests)
+        Do("card 1 Infinity", "card 1 Blue", "card 1 Red", "card 1 Hollow Purple", "card 1 Unlimited Void", "aim 1 -6 30", "wait 3", "hold 1 1.6");
         P1.data.input.fireHeld = true;
         Do("block 1");
         P1.data.input.fireHeld = false;

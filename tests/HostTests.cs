@@ -27,18 +27,21 @@ public class HostTests : MatchTest
         var tuned = cfg.Keys.First(k => k.Section != "Meta" && cfg[k].BoxedValue is float);
         var ratio = JJKCards.Plugin.RatioBonus;
 
-        version.Value = 11;
-        cfg[tuned].BoxedValue = (float)cfg[tuned].DefaultValue + 5f;
-        ResetIfOutdated();
-        Assert.Equal(cfg[tuned].DefaultValue, cfg[tuned].BoxedValue);
-        Assert.Equal(13, version.Value);
+        try
+        {
+            version.Value = 11;
+            cfg[tuned].BoxedValue = (float)cfg[tuned].DefaultValue + 5f;
+            ResetIfOutdated();
+            Assert.Equal(cfg[tuned].DefaultValue, cfg[tuned].BoxedValue);
+            Assert.Equal(13, version.Value);
 
-        version.Value = 12;
-        cfg[tuned].BoxedValue = (float)cfg[tuned].DefaultValue + 5f;
-        ratio.Value = 0.7f;
-        ResetIfOutdated();
-        Assert.Equal((float)ratio.DefaultValue, ratio.Value);
-        Assert.NotEqual(cfg[tuned].DefaultValue, cfg[tuned].BoxedValue);
-        cfg[tuned].BoxedValue = cfg[tuned].DefaultValue;
+            version.Value = 12;
+            cfg[tuned].BoxedValue = (float)cfg[tuned].DefaultValue + 5f;
+            ratio.Value = 0.7f;
+            ResetIfOutdated();
+            Assert.Equal((float)ratio.DefaultValue, ratio.Value);
+            Assert.NotEqual(cfg[tuned].DefaultValue, cfg[tuned].BoxedValue);
+        }
+        finally { cfg[tuned].BoxedValue = cfg[tuned].DefaultValue; ratio.Value = (float)ratio.DefaultValue; version.Value = 13; }
     }
 }

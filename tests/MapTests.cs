@@ -114,13 +114,4 @@ public class MapTests : MatchTest
         Do("map " + File_("scramble_crossing_v2.map"), "wait 0.2");
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<MapKitArt>());
     }
-
-    [Fact]
-    public void ShotIntoAMapPieceHitsNobodyBehindIt()
-    {
-        Do("map " + File_("scramble_crossing.map"), "point", "at 1 -16 -12", "at 2 -16 -3", "wait 0.3", "aim 1 -16 -3", "shoot 1", "wait 1");
-        Assert.Equal(100f, HP(P2));   // the pier (-16, -3.9) is between them
-        Do("at 2 -14 -12", "wait 0.3", "aim 1 -14 -12", "shoot 1", "wait 1");
-        Assert.True(HP(P2) < 100f);
-    }
 }

@@ -342,7 +342,7 @@ public class MegumiTojiMahoragaSukunaTests : MatchTest
         Tough(1000f, P2);
         Do("hold 1 1.1", "wait 0.5", "hold 1 1.1", "wait 0.5");
         Assert.Equal(1, Host.Events.Count(e => e.Contains("FugaArrow")));
-        Assert.Contains(Host.Events, e => e.Contains("P2 takes") && !e.Contains("takes 55") && !e.Contains("takes 70"));
+        Assert.True(Said("P2 takes 29.3 from P1"));   // the splash: 40 at the burst, less with the distance
     }
 
     [Fact]
@@ -374,6 +374,7 @@ public class MegumiTojiMahoragaSukunaTests : MatchTest
         Tough(1000f, P2);
         Do("aim 1 6 0.5", "shoot 1", "wait 0.35", "block 1", "wait 0.5");
         Assert.Equal(100f, HP(P1));                            // blocking when the bolt fell
+        Assert.False(Said("P1 is locked"));                    // and no stun either
         Do("at 2 6 0.5", "shoot 1", "wait 1");
         Assert.Equal(100f, HP(P1));                            // 3 s cooldown from the mark
         Do("wait 1.5", "at 2 6 0.5", "shoot 1", "wait 1");
