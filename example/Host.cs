@@ -49,6 +49,7 @@ public static class Host
             Metadata = new BepInPlugin("io.olavim.rounds.mapsextended", "MapsExtended", "1.0.0"),
             Location = typeof(MapsExt.CustomMap).Assembly.Location
         };
+        var started = DateTime.Now;
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         Plugin = manager.AddComponent<JJKCards.Plugin>();
@@ -62,6 +63,10 @@ public static class Host
         harmony.Patch(AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.RPCA_Die_Phoenix)), postfix: new HarmonyMethod(typeof(Host), nameof(AfterDie)));
         var keys = Plugin.Config.Keys;
         Say($"config {Plugin.Config.ConfigFilePath}: {keys.Count} entries in {keys.Select(k => k.Section).Distinct().Count()} sections");
+        var maps = System.IO.Path.Combine(Paths.PluginPath, "dalvovik-JJKCards");
+        if (System.IO.Directory.Exists(maps))
+            Say("map files: " + string.Join(", ", System.IO.Directory.GetFiles(maps, "*.map").OrderBy(f => f)
+                .Select(f => System.IO.Path.GetFileName(f) + (System.IO.File.GetLastWriteTime(f) >= started ? " (written)" : " (kept)"))));
         StandInLoop.Frame();
         Say($"{CardRegistry.Cards.Count} cards built");
     }
