@@ -19,9 +19,8 @@ public static class MapLoader
             go.transform.SetParent(map.transform, true);
             go.AddComponent<MapObjectInstance>().MapObjectId = o.MapObjectId;
         }
-        var mm = MapManager.instance != null ? MapManager.instance : new GameObject("MapManager").AddComponent<MapManager>();
-        mm.SetCurrentCustomMap(data);
         Host.SetMap(map);
+        MapManager.instance.SetCurrentCustomMap(data);
         Host.Say($"map '{data.Name}' ({data.Id}): {data.MapObjects.Length} objects, {map.GetComponentsInChildren<MapSpawn>().Length} spawns");
         return map;
     }
