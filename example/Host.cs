@@ -99,8 +99,9 @@ public static class Host
         var map = new GameObject("Map").AddComponent<Map>();
         var floor = new GameObject("Floor");
         floor.transform.SetParent(map.transform, false);
-        floor.transform.position = new Vector3(0f, -1f, 0f);
-        floor.AddComponent<BoxCollider2D>().size = new Vector2(60f, 2f);
+        MapLoader.Pose(floor.transform, new Vector2(0f, -1f), new Vector2(60f, 2f), 0f);   // 60 x 2, as a map's ground
+        floor.AddComponent<BoxCollider2D>().size = Vector2.one;
+        floor.AddComponent<SpriteRenderer>().sprite = MapLoader.Square();
         SetMap(map);
         new GameObject("CardChoice").AddComponent<CardChoice>().cards = CardRegistry.Cards.ToArray();
         for (int i = 0; i < 2; i++)

@@ -1,5 +1,5 @@
 // `map FILE`: loads a .map file as MapsExtended would: one piece per map object under a new Map, each marked with
-// its map object id, and the custom map becomes the MapManager's current map (the plain floor goes).
+// its map object id (a spatial piece carries a plain square sprite), and the custom map becomes the MapManager's current map (the plain floor goes).
 using System.IO;
 using MapsExt;
 using MapsExt.MapObjects;
@@ -48,7 +48,7 @@ public static class MapLoader
                 Pose(go.transform, d.Position.Value, d.Scale.Value, d.Rotation.Value);
                 if (round) go.AddComponent<CircleCollider2D>().radius = 0.5f;
                 else go.AddComponent<BoxCollider2D>().size = Vector2.one;
-                go.AddComponent<SpriteRenderer>();
+                go.AddComponent<SpriteRenderer>().sprite = Square();
                 if (d is SawData || d is SawDynamicData) { go.AddComponent<Saw>(); go.AddComponent<DamageBox>(); }
                 var keys = d.Animation?.Keyframes;
                 if (keys != null && keys.Length > 1) go.AddComponent<MapObjectAnimation>().Keys = keys;
@@ -56,6 +56,9 @@ public static class MapLoader
         }
         return null;
     }
+
+    // A plain square sprite, blank, one unit across, as the pieces' art (a piece's scale sizes it).
+    internal static Sprite Square() => Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 1f);
 
     internal static void Pose(Transform t, Vector2 pos, Vector2 scale, float rot)
     {

@@ -305,6 +305,30 @@ public class GojoNaobitoTests : MatchTest
     }
 
     [Fact]
+    public void HollowPurpleOnALoadedMapRetilesEachCarvedPieceToItsCells()
+    {
+        Do("map BepInEx/plugins/dalvovik-JJKCards/scramble_crossing.map", "card 1 Hollow Purple", "point",
+            "at 1 14.5 -12", "at 2 24 -3", "aim 1 24 -3", "hold 1 1.5", "wait 2");
+        var carved = MapRoot.GetComponentsInChildren<DalvovikCarvedPiece>().Where(c => c.IsCarved).ToList();
+        Assert.Contains(carved, c => c.TileCount > 0);
+        foreach (var piece in carved)
+        {
+            Assert.False(piece.GetComponent<SpriteRenderer>().enabled);
+            var root = piece.transform.Find("dalvovik-carve");
+            var boxes = root.GetComponents<BoxCollider2D>().Where(b => b.enabled).ToArray();
+            var tiles = root.GetComponentsInChildren<SpriteRenderer>().ToArray();
+            Assert.Equal(boxes.Length, tiles.Length);
+            for (int i = 0; i < tiles.Length; i++)
+            {
+                Assert.Equal(boxes[i].bounds.center.x, tiles[i].bounds.center.x, 2);
+                Assert.Equal(boxes[i].bounds.center.y, tiles[i].bounds.center.y, 2);
+                Assert.Equal(boxes[i].bounds.size.x, tiles[i].bounds.size.x, 1);
+                Assert.Equal(boxes[i].bounds.size.y, tiles[i].bounds.size.y, 1);
+            }
+        }
+    }
+
+    [Fact]
     public void PurpleCratersEveryPieceItStartsInWithoutErasingAny()
     {
         var floor = MapRoot.Find("Floor").gameObject;

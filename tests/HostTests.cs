@@ -17,6 +17,16 @@ public class HostTests : MatchTest
         Assert.Equal(86, titles.Distinct().Count());
     }
 
+    [Fact]
+    public void ANewPointRefillsTheGunAndReadiesTheBlock()
+    {
+        Do("point", "aim 1 6 0.5", "shoot 1", "wait 0.5", "shoot 1", "wait 0.5", "shoot 1", "block 2", "wait 0.3",
+            "point", "block 2", "wait 0.4", "aim 1 6 0.5", "shoot 1", "wait 0.3");
+        var thisPoint = Host.Events.Skip(Host.Events.FindLastIndex(e => e.EndsWith("new point"))).ToList();
+        Assert.Contains(thisPoint, e => e.EndsWith("P2 blocks"));
+        Assert.Contains(thisPoint, e => e.Contains("P2 takes 55 from P1"));
+    }
+
     static void ResetIfOutdated() => AccessTools.Method(typeof(JJKCards.Plugin), "ResetConfigIfOutdated").Invoke(Host.Plugin, null);
 
     [Fact]

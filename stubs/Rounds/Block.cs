@@ -23,6 +23,8 @@ public class Block : MonoBehaviour
 
     public bool IsOnCD() => Time.time < readyAt;
 
+    internal void Ready() => readyAt = float.MinValue;
+
     public bool IsBlocking() => data != null && !data.dead && Time.time < blockingUntil;
 
     private void Update()

@@ -136,6 +136,11 @@ public class GunAmmo : MonoBehaviour
         if (gun == null || !gun.isReloading) return;
         reloadLeft -= TimeHandler.deltaTime;
         if (reloadLeft > 0f) return;
+        Refill();
+    }
+
+    internal void Refill()
+    {
         currentAmmo = maxAmmo;
         gun.isReloading = false;
         ReDrawTotalBullets();

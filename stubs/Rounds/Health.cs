@@ -90,7 +90,8 @@ public class HealthHandler : Damagable
         StopBody();
     }
 
-    // Back to life at full health; a full revive (a new point) also restores the respawns.
+    // Back to life at full health; a full revive (a new point) also restores the respawns, refills the gun
+    // (ending a reload) and readies the block.
     public void Revive(bool isFullRevive = true)
     {
         if (data == null) return;
@@ -98,7 +99,12 @@ public class HealthHandler : Damagable
         isRespawning = false;
         flyingFor = 0f;
         data.health = data.maxHealth;
-        if (isFullRevive) remainingRespawns = data.stats != null ? data.stats.respawns : 0;
+        if (isFullRevive)
+        {
+            remainingRespawns = data.stats != null ? data.stats.respawns : 0;
+            data.weaponHandler?.gun?.gunAmmo?.Refill();
+            data.block?.Ready();
+        }
         StopBody();
     }
 
