@@ -1,5 +1,6 @@
 // `map FILE`: loads a .map file as MapsExtended would: one piece per map object under a new Map, each marked with
-// its map object id (a spatial piece carries a plain square sprite), and the custom map becomes the MapManager's current map (the plain floor goes).
+// its map object id (a spatial piece carries a plain square sprite), and the custom map becomes the MapManager's
+// current map (the plain floor goes).
 using System.IO;
 using MapsExt;
 using MapsExt.MapObjects;
