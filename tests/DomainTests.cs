@@ -34,6 +34,16 @@ public class DomainTests : MatchTest
     }
 
     [Fact]
+    public void DroppingOneOfTwoDomainsKeepsTheOtherOnItsSharedMeter()
+    {
+        Do("card 1 100,000 Kiloton Nuke", "card 1 Moon Palace");
+        Host.Card("Moon Palace").GetComponent<ApplyCardStats>().Remove(P1);
+        Assert.Equal(DomainKind.Kiloton, Meter(P1).Kind);
+        Do("point", "aim 1 -20 1", "wait 3", "cast 1");
+        Assert.NotNull(Field(P1));
+    }
+
+    [Fact]
     public void MeterFillsFromTimeDamageDealtAndHalfTakenAndOverflowsIntoClashPower()
     {
         Do("card 1 100,000 Kiloton Nuke", "card 2 100,000 Kiloton Nuke");

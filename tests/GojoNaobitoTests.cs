@@ -180,6 +180,8 @@ public class GojoNaobitoTests : MatchTest
     public void CarveCutsACraterRebuildsTheCollidersAndRetilesTheSprite()
     {
         var rock = Piece(0f, 10f, 4f, 4f);
+        var ledge = rock.AddComponent<EdgeCollider2D>();   // a 1-D edge: not in the grid, so it stays
+        ledge.points = new[] { new Vector2(-2f, -2f), new Vector2(2f, -2f) };
         Assert.Equal(1, TerrainCarve.CarveCircle(new Vector2(0f, 10f), 1f));
         var piece = rock.GetComponent<DalvovikCarvedPiece>();
         Assert.False(rock.GetComponent<BoxCollider2D>().enabled);
@@ -187,7 +189,8 @@ public class GojoNaobitoTests : MatchTest
         Assert.False(Solid(rock, 0.9f, 10f));
         Assert.True(Solid(rock, 1.8f, 11.8f));
         Assert.True(Solid(rock, -1.5f, 10f));
-        Assert.InRange(piece.SolidCells, 130, 160);   // 14 x 14 cells, about 50 cleared
+        Assert.Equal(14 * 14 - 52, piece.SolidCells);   // 52 cleared; the ring around the crater is one island and stays
+        Assert.True(ledge.enabled);
         Assert.False(rock.GetComponent<SpriteRenderer>().enabled);
         Assert.Equal(rock.GetComponentsInChildren<BoxCollider2D>().Count(c => c.enabled), piece.TileCount);
         Assert.Equal(0, TerrainCarve.CarveCircle(new Vector2(0f, 10f), 1f));   // nothing left there

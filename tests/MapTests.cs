@@ -113,5 +113,15 @@ public class MapTests : MatchTest
 
         Do("map " + File_("scramble_crossing_v2.map"), "wait 0.2");
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<MapKitArt>());
+
+        // a mirrored skin (negative width) with no art file takes the plain sprite and spans its 8-wide piece
+        var skin = MapKit.Maps.Single(m => m.Key == "scramble_crossing").Layers.Single(l => l.Kind == 4);
+        (string file, float w) = (skin.File, skin.W);
+        (skin.File, skin.W) = (null, -w);
+        try { Do("map " + File_("scramble_crossing.map"), "wait 0.2"); }
+        finally { (skin.File, skin.W) = (file, w); }
+        var r = UnityEngine.Object.FindObjectsOfType<MapKitArt>().Single().GetComponentsInChildren<SpriteRenderer>()
+            .Single(s => s.transform.localScale.x < 0f);
+        Assert.Equal(-8f, r.transform.localScale.x * r.sprite.bounds.size.x, 2);
     }
 }

@@ -29,7 +29,8 @@ namespace JJKCards.Kits
 			Vector2 c = transform.position;
 			// Rings only show where the holder is visible.
 			bool seen = BodyVisibility.Visible(player);
-			foreach (Bullets.Entry b in Bullets.All())
+			List<Bullets.Entry> live = Bullets.All();
+			foreach (Bullets.Entry b in live)
 			{
 				if (b.Move == null || !Bullets.IsEnemyOf(b, player) || slowed.Contains(b.Id)) continue;
 				if (b.Owner != null && b.Owner.GetComponent<DomainAmplificationEffect>() != null) continue;
@@ -40,7 +41,8 @@ namespace JJKCards.Kits
 				if (seen) Fx.Ring(p, 0.2f, 1.1f, new Color(0.6f, 0.9f, 1f, 0.8f), 0.25f);
 				if (Time.time - lastSound > 0.12f) { lastSound = Time.time; Sfx.Play("infinity", 0.5f, UnityEngine.Random.Range(0.9f, 1.15f)); }
 			}
-			if (slowed.Count > 1024) slowed.Clear();
+			// Forget only the bullets that are gone, so those still inside stay slowed once.
+			if (slowed.Count > 1024) slowed.IntersectWith(live.ConvertAll(e => e.Id));
 		}
 	}
 

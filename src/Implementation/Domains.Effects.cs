@@ -306,7 +306,7 @@ namespace JJKCards.Kits
         {
             DomainEffect e = caster != null ? caster.GetComponent<DomainEffect>() : null;
             if (e == null || fraction <= 0f) return;
-            e.Energy = Mathf.Min(e.Cap, e.Needed * Mathf.Clamp01(fraction));
+            e.Energy = Mathf.Min(e.Cap, e.Energy + e.Needed * Mathf.Clamp01(fraction));
             e.UsedThisRound = false;
         }
 

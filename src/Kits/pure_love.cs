@@ -112,7 +112,7 @@ namespace JJKCards.Kits
             UnityEngine.Vector2 p = (UnityEngine.Vector2)transform.position + UnityEngine.Vector2.up * (r + 0.75f);
             heart.transform.position = new UnityEngine.Vector3(p.x, p.y, 0f);
             heart.transform.localScale = new UnityEngine.Vector3(size, size, 1f);
-            heart.color = new UnityEngine.Color(1f, 1f, 1f, UnityEngine.Mathf.Lerp(0.45f, 1f, frac));
+            heart.color = new UnityEngine.Color(heart.color.r, heart.color.g, heart.color.b, UnityEngine.Mathf.Lerp(0.45f, 1f, frac));
             halo.transform.position = heart.transform.position;
             halo.transform.localScale = new UnityEngine.Vector3(size * 2.8f, size * 2.8f, 1f);
             halo.color = new UnityEngine.Color(Love.r, Love.g, Love.b, ready ? 0.55f : 0.25f * frac);

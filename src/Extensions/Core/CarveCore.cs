@@ -157,7 +157,8 @@ namespace JJKCards.Terrain
                     int idx = stack[stack.Count - 1];
                     stack.RemoveAt(stack.Count - 1);
                     comp.Add(idx);
-                    if (comp.Count >= minSize) { big = true; break; }
+                    // Flood the whole island: a later seed of it must not stop at these cells.
+                    if (comp.Count >= minSize) big = true;
                     int x = idx % nx, y = idx / nx;
                     if (x > 0 && cells[idx - 1] != 0 && visited.Add(idx - 1)) stack.Add(idx - 1);
                     if (x < nx - 1 && cells[idx + 1] != 0 && visited.Add(idx + 1)) stack.Add(idx + 1);

@@ -95,6 +95,11 @@ namespace JJKCards.Cards {
             HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) {
             if (CardRefs.Remove(player, GetTitle()) > 0) return;
             Removed(player);
+            // A card still held that shares the component (the domains) keeps it, set up as its own.
+            foreach (CardInfo held in player.data.currentCards) {
+                ComponentCard<T> other = held != null ? held.GetComponent<ComponentCard<T>>() : null;
+                if (other != null) { other.Added(player, player.gameObject.GetComponent<T>()); return; }
+            }
             Drop<T>(player);
         }
         protected virtual void Added(Player p, T c) { }

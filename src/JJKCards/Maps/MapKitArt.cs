@@ -84,8 +84,10 @@ internal sealed class MapKitArt : MonoBehaviour
 
     private void Update()
     {
-        if (built || failed || spec == null) return;
+        if (spec == null) return;
+        // Also once built or failed: the map's end releases the textures and sprites.
         if (map == null) { Destroy(gameObject); return; }
+        if (built || failed) return;
         if (++frames < 3) return; // let Awake/Start settle first
         try { Build(); }
         catch (Exception e) { Fail("build", e); }
@@ -360,8 +362,8 @@ internal sealed class MapKitArt : MonoBehaviour
                 Vector3 op = os.position, os2 = os.lossyScale;
                 it.T.position = new Vector3(op.x, op.y, SkinZ);
                 it.T.rotation = os.rotation;
-                it.T.localScale = new Vector3(it.Scale.x * Mathf.Abs(os2.x) / Mathf.Max(0.0001f, it.L.W),
-                                              it.Scale.y * Mathf.Abs(os2.y) / Mathf.Max(0.0001f, it.L.H), 1f);
+                it.T.localScale = new Vector3(it.Scale.x * Mathf.Abs(os2.x) / Mathf.Max(0.0001f, Mathf.Abs(it.L.W)),
+                                              it.Scale.y * Mathf.Abs(os2.y) / Mathf.Max(0.0001f, Mathf.Abs(it.L.H)), 1f);
                 return;
             }
         }

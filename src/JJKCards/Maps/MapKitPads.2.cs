@@ -278,7 +278,7 @@ namespace JJKCards.Maps
         {
             if (d.mainCol != null && d.mainCol.enabled)
                 return Mathf.Max(EdgeSlack, d.mainCol.bounds.extents.y);
-            return 0.636f * Mathf.Abs(d.transform.lossyScale.y) / RefillAfter;
+            return 0.636f * Mathf.Abs(d.transform.lossyScale.y);
         }
 
         static bool OnTop(Pad pad, Vector3 c, float r)

@@ -106,12 +106,13 @@ namespace JJKCards.Terrain
                 if (c == null || !c.enabled || c.isTrigger) continue;
                 // Colliders merged into a composite are skipped.
                 if (c.usedByComposite) continue;
-                cols.Add(c);
                 if (material == null && c.sharedMaterial != null) material = c.sharedMaterial;
                 var sh = ShapeTest.From(c, sx, sy);
                 if (sh == null) continue;
                 Vector2 lo, hi;
                 if (!TerrainCarve.ColliderLocalBounds(c, sx, sy, out lo, out hi)) continue;
+                // Only colliders in the grid are replaced by it.
+                cols.Add(c);
                 shps.Add(sh);
                 any = true;
                 if (lo.x < minX) minX = lo.x;
@@ -360,7 +361,7 @@ namespace JJKCards.Terrain
             }
             // A rotated sprite falls back to squares.
             var ri = transform.InverseTransformDirection(tr.right);
-            if (Mathf.Abs(ri.x) > 1e-4f && Mathf.Abs(ri.y) > 1e-4f * Mathf.Abs(ri.x)) return false;
+            if (Mathf.Abs(ri.y) > 1e-4f * Mathf.Abs(ri.x)) return false;
             float gridW = nx * cw, gridH = ny * ch;
             float ex = 0.05f * gridW + 1e-3f, ey = 0.05f * gridH + 1e-3f;
             return Mathf.Abs(minX - x0) <= ex && Mathf.Abs(maxX - (x0 + gridW)) <= ex

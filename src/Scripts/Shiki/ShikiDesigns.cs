@@ -387,7 +387,7 @@ namespace JJKCards.Shiki
             if (Fig == null) { Destroy(gameObject); return; }
             float dt = GameTime ? TimeHandler.deltaTime : Time.deltaTime;
             Fig.Tick(dt);
-            Left -= Time.deltaTime;
+            Left -= dt;
             if (Left <= 0f) Destroy(gameObject);
         }
     }

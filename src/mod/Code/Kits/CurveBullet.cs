@@ -29,6 +29,9 @@ public class CurveBullet : MonoBehaviour
         cone = Mathf.Max(cone, coneDeg);
         range = Mathf.Max(range, maxRange);
         move = GetComponent<MoveTransform>();
+        // A recycled fish shot shows the fish that OnDisable hid.
+        if (asFish && fish != null) fish.enabled = true;
+        if (asFish) fishFig?.SetShown(true);
         if (!asFish || fish != null || fishFig != null) return;
         phase = Random.value * 6f;
         fishFig = JJKCards.Shiki.ShikiFigure.Create("dagon_fish", null, 14, null);

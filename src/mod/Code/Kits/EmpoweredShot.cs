@@ -179,6 +179,8 @@ public class EmpowerTrail : MonoBehaviour
             new Color(Color.r, Color.g, Color.b, 0.6f), 0.3f, 14);
     }
 
+    private void OnEnable() { if (core != null) core.enabled = true; }     // a recycled empowered shot shows its core again
+
     private void OnDisable() { if (core != null) core.enabled = false; }   // recycled cores don't linger
 
     private void OnDestroy() { if (core != null) Destroy(core.gameObject); }
