@@ -1,42 +1,51 @@
-using System.Collections.Generic;
-
 namespace JJKCards.Util
 {
     internal static partial class ArtSpec
     {
-        // Every card's art key (its Art). No art ships: each card has one full-size layer, "base",
-        // embedded as a placeholder JJKCards.Art.<key>.base.png, with no motions.
-        internal static readonly Dictionary<string, Layer[]> Cards = FullSize(
-            "awakened_restriction", "big_brother", "bird_strike", "black_bird", "black_flash",
-            "blood_supernova", "blue", "boogie_woogie", "chain", "chimera_shadow_garden", "cleave",
-            "copy_technique", "deadly_sentencing", "death_swarm", "disaster_flames", "disaster_tides",
-            "discharge", "dismantle", "divergent_fist", "divine_dog_totality", "domain",
-            "domain_amplification", "executioners_sword", "extermination_sword", "falling_blossom",
-            "frame_shatter", "frames24", "fuga", "gaze", "granite_blast", "heavenly_restriction",
-            "hollow_purple", "hollow_wicker_basket", "honored_one", "horizon_of_skandha", "ice_formation",
-            "icefall", "idle_death_gamble", "idle_transfiguration", "infinity", "iq", "iron_mountain_coffin",
-            "jacobs_ladder", "jujutsu_koshien", "kamutoke", "lucky_streak", "mahoraga", "malevolent_shrine",
-            "max_elephant", "maximum_meteor", "maximum_uzumaki", "midair_clap", "miracle", "moon_palace",
-            "mutual_love", "mythical_beast_amber", "nail_volley", "nue", "overtime", "piercing_blood",
-            "playful_cloud", "point_two_domain", "projection", "pure_love", "purple_200", "ratio_technique",
-            "red", "resonance", "resonant_flash", "rika", "self_embodiment", "simple_domain",
-            "soul_piercing_fist", "spear", "spirit_manipulation", "straw_doll", "sukuna_finger",
-            "ten_shadows", "toad", "tongue_and_thunder", "unblinking", "unison_black_flash",
-            "unlimited_void", "whats_your_type", "womb_profusion", "world_cutting_slash");
-
-        private static Dictionary<string, Layer[]> FullSize(params string[] keys)
+        /// <summary>One image layer of a card's art, in art pixels (y down), with its pivot and motions.</summary>
+        internal struct Layer
         {
-            var cards = new Dictionary<string, Layer[]>();
-            foreach (string key in keys)
-                cards[key] = new[]
-                {
-                    new Layer
-                    {
-                        Name = "base", X = 0f, Y = 0f, W = CardArtAnimator.ArtWidth, H = CardArtAnimator.ArtHeight,
-                        Px = CardArtAnimator.ArtWidth / 2f, Py = CardArtAnimator.ArtHeight / 2f, Motions = new Motion[0],
-                    },
-                };
-            return cards;
+            public string Name;
+            public float X;
+            public float Y;
+            public float W;
+            public float H;
+            public float Px;
+            public float Py;
+            public Motion[] Motions;
+        }
+
+        /// <summary>One looping motion: period, amplitudes, phase and start/end values.</summary>
+        internal struct Motion
+        {
+            public MotionType Type;
+            public float P;
+            public float A;
+            public float B;
+            public float Ph;
+            public float X0;
+            public float Y0;
+            public float X1;
+            public float Y1;
+        }
+
+        internal enum MotionType
+        {
+            Bob = 0,
+            Sway = 1,
+            Pulse = 2,
+            Flicker = 3,
+            Fade = 4,
+            Loopmove = 5,
+            Expand = 6,
+            Spin = 7,
+            Shake = 8,
+            Strike = 9,
+            Burst = 10,
+            Blink = 11,
+            Jab = 12,
+            Hit = 13,
+            Swing = 14,
         }
     }
 }
