@@ -753,9 +753,9 @@ namespace JJKCards
 
             BindUnlocks();
             BindMemes();
-            BindWave2();
-            BindV6();
-            BindV8();
+            BindMoreUnlocks();
+            BindStackingAndCombos();
+            BindCountersAndCharacters();
             BindManga();
             ResetConfigIfOutdated();
 
@@ -898,7 +898,7 @@ namespace JJKCards
         }
 
         // Todo Yuji, Megumi's Max Elephant, Choso, Nanami, Kamo, Pure Love.
-        void BindWave2()
+        void BindMoreUnlocks()
         {
             var todo = CfgName.Clean("Todo Yuji - Unison Black Flash");
             UnisonWindow = Config.Bind(todo, "WindowSeconds", 2.5f,
@@ -969,7 +969,7 @@ namespace JJKCards
         }
 
         // Stacking increases, domain energy, combos.
-        void BindV6()
+        void BindStackingAndCombos()
         {
             StackCap = Config.Bind("Stacking", "MaxCopiesCounted", 3,
                 "Stackable cards: most copies of one card that still add their per-copy bonus (1 to 10).");
@@ -1393,7 +1393,7 @@ namespace JJKCards
         }
 
         // Domains, counters, more characters and gun passives.
-        void BindV8()
+        void BindCountersAndCharacters()
         {
             BindDomainRules();
             BindReworkedDomains();

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace JJKCards.Cards
 {
-    internal static class V8Cards
+    internal static class CounterAndCharacterCards
     {
         internal static void BuildAll()
         {
@@ -67,7 +67,7 @@ namespace JJKCards.Cards
         protected override CardThemeColor.CardThemeColorType GetTheme() { return CardThemeColor.CardThemeColorType.TechWhite; }
     }
 
-    public abstract class DomainCardV8 : ComponentCard<DomainEffect>
+    public abstract class DomainKindCard : ComponentCard<DomainEffect>
     {
         protected abstract DomainKind Kind { get; }
         protected override CardInfo.Rarity NormalRarity { get { return CardInfo.Rarity.Rare; } }
@@ -142,7 +142,7 @@ namespace JJKCards.Cards
         protected override CardThemeColor.CardThemeColorType GetTheme() { return CardThemeColor.CardThemeColorType.PoisonGreen; }
     }
 
-    public class SelfEmbodimentCard : DomainCardV8
+    public class SelfEmbodimentCard : DomainKindCard
     {
         protected override DomainKind Kind { get { return DomainKind.Perfection; } }
         protected override string Art { get { return "self_embodiment"; } }

@@ -35,7 +35,7 @@ namespace JJKCards.Cards
     }
 
     /// <summary>Iron Mountain Coffin domain: foes inside roast as lava erupts.</summary>
-    public class CoffinCard : DomainCardV8
+    public class CoffinCard : DomainKindCard
     {
         protected override DomainKind Kind => DomainKind.Coffin;
         protected override string Art => "iron_mountain_coffin";
@@ -91,7 +91,7 @@ namespace JJKCards.Cards
     }
 
     /// <summary>Skandha Horizon domain: an endless fish swarm inside.</summary>
-    public class SkandhaCard : DomainCardV8
+    public class SkandhaCard : DomainKindCard
     {
         protected override DomainKind Kind => DomainKind.Skandha;
         protected override string Art => "horizon_of_skandha";
@@ -107,7 +107,7 @@ namespace JJKCards.Cards
     }
 
     /// <summary>Idle Death Gambling domain: jackpot makes you near-immortal.</summary>
-    public class IdleDeathGambleCard : DomainCardV8
+    public class IdleDeathGambleCard : DomainKindCard
     {
         protected override DomainKind Kind => DomainKind.Gamble;
         protected override string Art => "idle_death_gamble";
@@ -123,7 +123,7 @@ namespace JJKCards.Cards
     }
 
     /// <summary>Deadly Sentencing domain: Judgeman trial inside.</summary>
-    public class DeadlySentencingCard : DomainCardV8
+    public class DeadlySentencingCard : DomainKindCard
     {
         protected override DomainKind Kind => DomainKind.Sentencing;
         protected override string Art => "deadly_sentencing";
@@ -185,7 +185,7 @@ namespace JJKCards.Cards
     }
 
     /// <summary>Mutual Love domain: copied techniques rain inside.</summary>
-    public class MutualLoveCard : DomainCardV8
+    public class MutualLoveCard : DomainKindCard
     {
         protected override DomainKind Kind => DomainKind.MutualLove;
         protected override string Art => "mutual_love";
@@ -231,7 +231,7 @@ namespace JJKCards.Cards
     }
 
     /// <summary>Womb Profusion domain: crushing gravity inside.</summary>
-    public class WombProfusionCard : DomainCardV8
+    public class WombProfusionCard : DomainKindCard
     {
         protected override DomainKind Kind => DomainKind.Womb;
         protected override string Art => "womb_profusion";

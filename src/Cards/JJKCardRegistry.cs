@@ -42,9 +42,9 @@ namespace JJKCards.Cards {
             CustomCard.BuildCard<ShrineCard>();
 
             UnlockCards.BuildAll();
-            UnlockCards2.BuildAll();
+            MoreUnlockCards.BuildAll();
             ComboCards.BuildAll();
-            V8Cards.BuildAll();
+            CounterAndCharacterCards.BuildAll();
             MangaCards.BuildAll();
 
             PathGate.RequireAll("530,000 IQ", new[] { "Boogie Woogie" });

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace JJKCards.Cards
 {
-    internal static class UnlockCards2
+    internal static class MoreUnlockCards
     {
         internal static void BuildAll()
         {

@@ -8,7 +8,7 @@ namespace JJKCards.Patches;
 
 // Lets every bullet-setup hook on the shooter prepare a new bullet, then runs the shared gun passes on it.
 [HarmonyPatch(typeof(Gun), "ApplyProjectileStats")]
-internal static class V8BulletPatch
+internal static class BulletSetupHookPatch
 {
     private static void Postfix(Gun __instance, GameObject obj)
     {
@@ -46,7 +46,7 @@ internal static class V8BulletPatch
 // Spends a bullet's empower tag on its first hit that lands on nothing or on a living enemy (only an unblocked enemy
 // hit triggers the empowered effect), then feeds unblocked enemy hits to the attacker's bullet-hit hooks and gun passes.
 [HarmonyPatch(typeof(ProjectileHit), "RPCA_DoHit")]
-internal static class V8HitPatch
+internal static class BulletHitHookPatch
 {
     private static void Postfix(ProjectileHit __instance, bool ___hasControl, Vector2 hitPoint, Vector2 vel, int viewID, bool wasBlocked)
     {
