@@ -191,20 +191,20 @@ namespace JJKCards.Terrain
 
             var local = transform.localToWorldMatrix;
             double m00 = local.m00, m10 = local.m10, m01 = local.m01, m11 = local.m11;
-            double maxA = Math.Max(Math.Sqrt(m00 * m00 + m10 * m10) * cw, Math.Sqrt(m01 * m01 + m11 * m11) * ch);
+            double maxCell = Math.Max(Math.Sqrt(m00 * m00 + m10 * m10) * cw, Math.Sqrt(m01 * m01 + m11 * m11) * ch);
             // Widen by half the larger world-space cell size.
-            double easyR = radius + 0.5 * maxA;
+            double widenedR = radius + 0.5 * maxCell;
 
             cleared.Clear();
             int changed = CarveCore.CarveCapsule(cells, nx, ny, x0, y0, cw, ch,
                 local.m03, local.m13, m00, m10, m01, m11,
-                A.x, A.y, B.x, B.y, easyR, cleared);
+                A.x, A.y, B.x, B.y, widenedR, cleared);
             if (changed == 0) return false;
 
             // Small islands cut off by the carve are removed as well.
             removed.Clear();
             int islands = CarveCore.RemoveSmallIslands(cells, nx, ny, cleared,
-                Math.Min(6, originalSolid), removed);
+                Math.Min(CarveCore.MinIsland, originalSolid), removed);
 
             solid -= (changed + islands);
             if (solid < 0) solid = 0;
@@ -224,7 +224,7 @@ namespace JJKCards.Terrain
 
         private List<CarveRect> RebuildColliders()
         {
-            var rects = solid > 0 ? CarveCore.MergeCapped(cells, nx, ny, 400) : NoRects;
+            var rects = solid > 0 ? CarveCore.MergeCapped(cells, nx, ny, CarveCore.MaxBoxes) : NoRects;
             while (boxes.Count < rects.Count) boxes.Add(NewBox());
             for (int i = 0; i < rects.Count; i++)
             {
@@ -360,8 +360,8 @@ namespace JJKCards.Terrain
                 if (p.y > maxY) maxY = p.y;
             }
             // A rotated sprite falls back to squares.
-            var ri = transform.InverseTransformDirection(tr.right);
-            if (Mathf.Abs(ri.y) > 1e-4f * Mathf.Abs(ri.x)) return false;
+            var right = transform.InverseTransformDirection(tr.right);
+            if (Mathf.Abs(right.y) > 1e-4f * Mathf.Abs(right.x)) return false;
             float gridW = nx * cw, gridH = ny * ch;
             float ex = 0.05f * gridW + 1e-3f, ey = 0.05f * gridH + 1e-3f;
             return Mathf.Abs(minX - x0) <= ex && Mathf.Abs(maxX - (x0 + gridW)) <= ex
@@ -387,9 +387,9 @@ namespace JJKCards.Terrain
             float pivotY = template.flipY ? -sb.center.y : sb.center.y;
             float ssx = Mathf.Max(sb.size.x, 1e-6f), ssy = Mathf.Max(sb.size.y, 1e-6f);
             var ls = transform.lossyScale;
-            bool solidish = template.color.a >= 0.99f;
-            float ovLocalX = solidish ? 0.002f / Mathf.Max(Mathf.Abs(ls.x), 1e-6f) : 0f;
-            float ovLocalY = solidish ? 0.002f / Mathf.Max(Mathf.Abs(ls.y), 1e-6f) : 0f;
+            bool opaque = template.color.a >= 0.99f;
+            float ovLocalX = opaque ? 0.002f / Mathf.Max(Mathf.Abs(ls.x), 1e-6f) : 0f;
+            float ovLocalY = opaque ? 0.002f / Mathf.Max(Mathf.Abs(ls.y), 1e-6f) : 0f;
 
             for (int i = 0; i < rc; i++)
             {
