@@ -137,13 +137,13 @@ namespace JJKCards.Terrain
             }
             // Custom range off: switch it on with MapParticle front 1 / back 0.
             object custom = pCustom != null ? pCustom.GetValue(m, null) : null;
-            if (mapRange && custom is bool context && !context)
+            if (mapRange && custom is bool customOn && !customOn)
             {
-                int mp = SortingLayer.NameToID("MapParticle");
+                int mapParticle = SortingLayer.NameToID("MapParticle");
                 Set(pCustom, m, true);
-                Set(pFrontLayer, m, mp);
+                Set(pFrontLayer, m, mapParticle);
                 Set(pFrontOrder, m, 1);
-                Set(pBackLayer, m, mp);
+                Set(pBackLayer, m, mapParticle);
                 Set(pBackOrder, m, 0);
             }
             return m;

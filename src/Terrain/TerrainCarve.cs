@@ -226,7 +226,7 @@ namespace JJKCards.Terrain
                 return;
             }
             var hits = Physics2D.OverlapCircleAll(a, r + Vector2.Distance(a, b));
-            var sb2 = new StringBuilder();
+            var others = new StringBuilder();
             var n = 0;
             for (var i = 0; i < hits.Length && n < 16; i++)
             {
@@ -234,7 +234,7 @@ namespace JJKCards.Terrain
                 {
                     continue;
                 }
-                sb2.Append(n == 0 ? "" : "; ").Append("'" + hits[i].name + "' layer " + hits[i].gameObject.layer);
+                others.Append(n == 0 ? "" : "; ").Append("'" + hits[i].name + "' layer " + hits[i].gameObject.layer);
                 n++;
             }
             if (n == 0)
@@ -242,7 +242,7 @@ namespace JJKCards.Terrain
                 return;
             }
             diagLogged = true;
-            Debug.Log("[" + MarkerName + "] carve found no collider on TerrainMask 0x" + TerrainMask.ToString("X") + "; other colliders there: " + sb2);
+            Debug.Log("[" + MarkerName + "] carve found no collider on TerrainMask 0x" + TerrainMask.ToString("X") + "; other colliders there: " + others);
         }
 
         /// <summary>
