@@ -43,7 +43,7 @@ namespace JJKCards.Core
         }
         private static bool IsModVisual(Component c)
         {
-            string name = ((Object)c.gameObject).name;
+            string name = c.gameObject.name;
             return name.StartsWith("JJK_") || name.StartsWith("RR_") || name.StartsWith("MV_") || name.StartsWith("OV_")
                 || name.StartsWith("AV_") || name.StartsWith("XV_") || name.StartsWith("SV_") || name.StartsWith("GV_");
         }

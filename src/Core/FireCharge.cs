@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnboundLib.Networking;
@@ -188,7 +187,7 @@ namespace JJKCards.Core
             var pick = shown ? Pick(h) : null;
             float next = shown ? NextThreshold(h) : 0f;
             float from = pick != null ? pick.MinHold : 0f;
-            float before = next > 0f ? Mathf.Clamp01((h - from) / Mathf.Max(0.01f, next - from)) : 1f;
+            float progress = next > 0f ? Mathf.Clamp01((h - from) / Mathf.Max(0.01f, next - from)) : 1f;
             Color col = pick != null ? pick.ChargeColor : new Color(1f, 1f, 1f, 0.5f);
 
             if (ring.Count == 0 && shown)
@@ -198,7 +197,7 @@ namespace JJKCards.Core
             if (ring.Count == 0) return;
             float radius = Players.Radius(player) + 0.45f;
             Vector2 c = transform.position;
-            int filled = Mathf.RoundToInt(before * RingDots);
+            int filled = Mathf.RoundToInt(progress * RingDots);
             bool pulse = next == 0f && pick != null;
             for (int i = 0; i < ring.Count; i++)
             {

@@ -222,7 +222,7 @@ namespace JJKCards.Core
             PlayerCollision col = p.GetComponent<PlayerCollision>();
             if (col != null)
             {
-                if (LastPosField != null) LastPosField.SetValue(col, (UnityEngine.Vector2)pos);
+                if (LastPosField != null) LastPosField.SetValue(col, pos);
                 col.IgnoreWallForFrames(2);
             }
             if (!Players.IsLocal(p.data))

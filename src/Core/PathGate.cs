@@ -251,18 +251,18 @@ namespace JJKCards.Core
             };
         }
 
-        internal static void NoteCall(int pickrID)
+        internal static void NoteCall(int playerID)
         {
             // A call for a different picker, or one a second or more after
             // the last, starts a new hand; calls within a hand are counted.
             float now = Time.realtimeSinceStartup;
-            bool freshBurst = pickrID != lastPicker || now - lastCall >= 1f;
-            lastPicker = pickrID;
+            bool freshBurst = playerID != lastPicker || now - lastCall >= 1f;
+            lastPicker = playerID;
             lastCall = now;
-            if (!ByPlayer.TryGetValue(pickrID, out var g)) return;
+            if (!ByPlayer.TryGetValue(playerID, out var g)) return;
             if (freshBurst)
             {
-                if (g.ThisHand) { ByPlayer.Remove(pickrID); return; }
+                if (g.ThisHand) { ByPlayer.Remove(playerID); return; }
                 g.HandsLeft--;
                 g.Calls = 0;
                 if (g.HandsLeft <= 0)

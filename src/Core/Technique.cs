@@ -291,9 +291,9 @@ namespace JJKCards.Core
         private float delay;
         private Color color;
 
-        internal static void Show(Vector2 at, string sprite, float width, Color color, float life = 1.2f, float rise = 1.1f, float delay = 0f)
+        internal static void Show(Vector2 at, string spriteName, float width, Color color, float life = 1.2f, float rise = 1.1f, float delay = 0f)
         {
-            Sprite s = Fx.Sprite(sprite, 0.5f, 0.5f);
+            Sprite s = Fx.Sprite(spriteName, 0.5f, 0.5f);
             if (s == null) return;
             var go = new GameObject("JJK_Popup");
             var p = go.AddComponent<FxPopup>();
@@ -318,11 +318,11 @@ namespace JJKCards.Core
             float t = a / life;
             // Length of the pop-in, in seconds.
             const float pop = 0.12f;
-            float pk = Mathf.Clamp01(a / pop);
-            float pm = width * Mathf.Lerp(1.35f, 1f, pk * pk);
-            float rs = 1f - (1f - t) * (1f - t);
-            transform.position = new Vector3(start.x, start.y + rise * rs, 0f);
-            sr.transform.localScale = new Vector3(pm, pm, 1f);
+            float popIn = Mathf.Clamp01(a / pop);
+            float size = width * Mathf.Lerp(1.35f, 1f, popIn * popIn);
+            float risen = 1f - (1f - t) * (1f - t);
+            transform.position = new Vector3(start.x, start.y + rise * risen, 0f);
+            sr.transform.localScale = new Vector3(size, size, 1f);
             Color c = color;
             c.a = color.a * (t < 0.65f ? 1f : 1f - (t - 0.65f) / 0.35f);
             sr.color = c;
