@@ -857,43 +857,43 @@ namespace JJKCards
         // The Honored One, What's Your Type?, Overtime, Big Brother.
         void BindMemes()
         {
-            var yuta = CfgName.Clean("Meme - The Honored One");
-            HonoredThreshold = Config.Bind(yuta, "HealthThreshold", 0.35f,
+            var honored = CfgName.Clean("Meme - The Honored One");
+            HonoredThreshold = Config.Bind(honored, "HealthThreshold", 0.35f,
                 "The Honored One: awakens when your health drops to this fraction (then waits CooldownSeconds).");
-            HonoredHeal = Config.Bind(yuta, "HealFraction", 0.3f,
+            HonoredHeal = Config.Bind(honored, "HealFraction", 0.3f,
                 "The Honored One: heals this fraction of your max health. 0.5: 0.4.");
-            HonoredSeconds = Config.Bind(yuta, "AwakenedSeconds", 3f,
+            HonoredSeconds = Config.Bind(honored, "AwakenedSeconds", 3f,
                 "The Honored One: how long enemy bullets near you are erased. 0.5: 5.");
-            HonoredRadius = Config.Bind(yuta, "RadiusMultiplier", 1.5f,
+            HonoredRadius = Config.Bind(honored, "RadiusMultiplier", 1.5f,
                 "The Honored One: erase radius as a multiple of Infinity's radius.");
-            HonoredDamage = Config.Bind(yuta, "BulletDamageMultiplier", 1.4f,
+            HonoredDamage = Config.Bind(honored, "BulletDamageMultiplier", 1.4f,
                 "The Honored One: bullet damage multiplier while awakened.");
-            var jogo = CfgName.Clean("Meme - What's Your Type?");
-            TypeRightChance = Config.Bind(jogo, "RightAnswerChance", 0.25f,
+            var type = CfgName.Clean("Meme - What's Your Type?");
+            TypeRightChance = Config.Bind(type, "RightAnswerChance", 0.25f,
                 "What's Your Type?: chance a swapped enemy gives the right answer (BROTHER!).");
-            TypeDaze = Config.Bind(jogo, "BoringDazeSeconds", 0.6f,
+            TypeDaze = Config.Bind(type, "BoringDazeSeconds", 0.6f,
                 "What's Your Type?: seconds a boring answer can't act.");
-            TypeVuln = Config.Bind(jogo, "BoringDamageTaken", 0.35f,
+            TypeVuln = Config.Bind(type, "BoringDamageTaken", 0.35f,
                 "What's Your Type?: extra damage a boring answer takes from everything (0.35 = +35%).");
-            TypeVulnSeconds = Config.Bind(jogo, "BoringSeconds", 3f,
+            TypeVulnSeconds = Config.Bind(type, "BoringSeconds", 3f,
                 "What's Your Type?: how long the extra damage lasts.");
-            TypeBrotherSeconds = Config.Bind(jogo, "BrotherSeconds", 4f,
+            TypeBrotherSeconds = Config.Bind(type, "BrotherSeconds", 4f,
                 "What's Your Type?: how long BROTHER! lasts.");
-            TypeBrotherDamage = Config.Bind(jogo, "BrotherBulletDamage", 1.5f,
+            TypeBrotherDamage = Config.Bind(type, "BrotherBulletDamage", 1.5f,
                 "What's Your Type?: bullet damage multiplier during BROTHER!.");
-            TypeBrotherSpeed = Config.Bind(jogo, "BrotherMoveSpeed", 1.25f,
+            TypeBrotherSpeed = Config.Bind(type, "BrotherMoveSpeed", 1.25f,
                 "What's Your Type?: walking speed multiplier during BROTHER!.");
-            var gojo = CfgName.Clean("Meme - Overtime");
-            OvertimeDelay = Config.Bind(gojo, "ClockInSeconds", 2.5f,
+            var overtime = CfgName.Clean("Meme - Overtime");
+            OvertimeDelay = Config.Bind(overtime, "ClockInSeconds", 2.5f,
                 "Overtime: seconds into each point before overtime starts. 0.5: 10.");
-            OvertimeDamage = Config.Bind(gojo, "BulletDamageMultiplier", 1.35f,
+            OvertimeDamage = Config.Bind(overtime, "BulletDamageMultiplier", 1.35f,
                 "Overtime: bullet damage multiplier on overtime (first copy). 0.5: 1.5 (after 10s).");
-            OvertimeSpeed = Config.Bind(gojo, "MoveSpeedMultiplier", 1.15f,
+            OvertimeSpeed = Config.Bind(overtime, "MoveSpeedMultiplier", 1.15f,
                 "Overtime: walking speed multiplier on overtime.");
-            var hana = CfgName.Clean("Meme - Big Brother");
-            BrotherDaze = Config.Bind(hana, "KillerDazeSeconds", 1.2f,
+            var brother = CfgName.Clean("Meme - Big Brother");
+            BrotherDaze = Config.Bind(brother, "KillerDazeSeconds", 1.2f,
                 "Big Brother: seconds your would-be killer can't act.");
-            BrotherSafe = Config.Bind(hana, "SafeSeconds", 0.5f,
+            BrotherSafe = Config.Bind(brother, "SafeSeconds", 0.5f,
                 "Big Brother: seconds you can't be hurt after it saves you.");
         }
 
@@ -1138,7 +1138,7 @@ namespace JJKCards
             if (ver.Value >= 13) return;
             if (ver.Value < 12)
             {
-                foreach (var key in new System.Collections.Generic.List<ConfigDefinition>(Config.Keys))
+                foreach (var key in new List<ConfigDefinition>(Config.Keys))
                     if (key.Section != "Meta") Config[key].BoxedValue = Config[key].DefaultValue;
             }
             if (ver.Value < 13)
@@ -1327,18 +1327,18 @@ namespace JJKCards
                 "Mythical Beast Amber: aura damage per tick.");
             AmberAuraInterval = Config.Bind(am, "AuraInterval", 0.25f,
                 "Mythical Beast Amber: seconds between aura ticks.");
-            var am2 = CfgName.Clean("Maki - Awakened Restriction");
-            MakiBulletDamage = Config.Bind(am2, "BulletDamageMultiplier", 1.2f,
+            var maki = CfgName.Clean("Maki - Awakened Restriction");
+            MakiBulletDamage = Config.Bind(maki, "BulletDamageMultiplier", 1.2f,
                 "Awakened Restriction: bullet damage multiplier (read when the game starts).");
-            MakiBulletSpeed = Config.Bind(am2, "BulletSpeedMultiplier", 1.25f,
+            MakiBulletSpeed = Config.Bind(maki, "BulletSpeedMultiplier", 1.25f,
                 "Awakened Restriction: bullet speed multiplier (read when the game starts).");
-            MakiExtraDashes = Config.Bind(am2, "ExtraDashCharges", 1,
+            MakiExtraDashes = Config.Bind(maki, "ExtraDashCharges", 1,
                 "Awakened Restriction: Heavenly Restriction dash charges added (5 at most in all).");
-            MakiResistBonus = Config.Bind(am2, "TechniqueResistBonus", 0.25f,
+            MakiResistBonus = Config.Bind(maki, "TechniqueResistBonus", 0.25f,
                 "Awakened Restriction: added to Heavenly Restriction's technique damage resistance (0.4 -> 0.65; 0.9 at most).");
-            MakiPostDashWindow = Config.Bind(am2, "PostDashShotSeconds", 0.6f,
+            MakiPostDashWindow = Config.Bind(maki, "PostDashShotSeconds", 0.6f,
                 "Awakened Restriction: shots fired this soon after a dash ends hit harder.");
-            MakiPostDashDamage = Config.Bind(am2, "PostDashShotDamage", 1.4f,
+            MakiPostDashDamage = Config.Bind(maki, "PostDashShotDamage", 1.4f,
                 "Awakened Restriction: damage multiplier of those shots.");
             var fr = CfgName.Clean("Uraume - Ice Formation");
             FrostChill = Config.Bind(fr, "ChillPerHit", 0.12f,
