@@ -1,6 +1,5 @@
 using JJKCards.Core;
 using JJKCards.Util;
-using Photon.Pun;
 using UnboundLib;
 using UnboundLib.Networking;
 using UnityEngine;

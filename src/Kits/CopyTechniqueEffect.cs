@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using UnboundLib;
 using UnboundLib.Networking;

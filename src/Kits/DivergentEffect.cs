@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using UnboundLib;
 using UnboundLib.Networking;
-using Photon.Pun;
 using TMPro;
 
 namespace JJKCards.Kits

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JJKCards.Util;
 using UnityEngine;
 
 namespace JJKCards.Kits

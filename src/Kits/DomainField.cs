@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.UI;
 using TMPro;
 using JJKCards.Core;
 using JJKCards.Util;
