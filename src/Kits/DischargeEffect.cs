@@ -105,11 +105,11 @@ namespace JJKCards.Kits
             Vector2 hand = transform.position;
             if (g == null) return hand;
             Vector2 v = HandPoint(g) - hand;
-            float v0 = v.magnitude;
-            if (v0 < 0.01f) return hand;
-            Vector2 d = v / v0;
-            float t = CastTerrain(hand, d, v0, out _);
-            return hand + d * (t < v0 ? Mathf.Max(0f, t - 0.05f) : v0);
+            float reach = v.magnitude;
+            if (reach < 0.01f) return hand;
+            Vector2 d = v / reach;
+            float t = CastTerrain(hand, d, reach, out _);
+            return hand + d * (t < reach ? Mathf.Max(0f, t - 0.05f) : reach);
         }
 
         /// <summary>Heat bleeds off once the user stops firing; an overcharge drains it over the overcharge's duration.</summary>
@@ -171,20 +171,20 @@ namespace JJKCards.Kits
             Vector2 p = BeamOrigin(boundGun);
             Vector3 at = new Vector3(p.x, p.y, 0f);
             float overheat = Mathf.Clamp01(heat / MaxHeat);             // red creeps into the gold as it nears the tipping point
-            var cyan = new Color(1f, 0.3f, 0.1f, 1f);
+            var hot = new Color(1f, 0.3f, 0.1f, 1f);
             orb.transform.position = at;
             orb.transform.localScale = new Vector3(pulse, pulse, 1f);
             var core = Color.Lerp(Color.Lerp(new Color(1f, 0.8f, 0.3f, 0.85f), Color.white, t),
-                cyan, overheat * 0.7f);
+                hot, overheat * 0.7f);
             if (overcharged && UE.Random.value < 0.4f) core.a *= 0.2f;   // guttering out
             orb.color = core;
 
             orbHalo.transform.position = at;
             float haloPulse = pulse * (1.9f + 0.25f * Mathf.Sin(Time.time * (full ? 30f : 12f)));
             orbHalo.transform.localScale = new Vector3(haloPulse, haloPulse, 1f);
-            var hc = Color.Lerp(Gold, cyan, overheat * 0.8f);
-            hc.a = Mathf.Lerp(0.12f, full ? 0.55f : 0.35f, t) + 0.12f * overheat;
-            orbHalo.color = hc;
+            var haloColor = Color.Lerp(Gold, hot, overheat * 0.8f);
+            haloColor.a = Mathf.Lerp(0.12f, full ? 0.55f : 0.35f, t) + 0.12f * overheat;
+            orbHalo.color = haloColor;
 
             if (overcharged) Smoke(at);
 
@@ -373,18 +373,18 @@ namespace JJKCards.Kits
             if ((to - from).sqrMagnitude < 0.0004f) to = from + Vector2.right * 0.02f;
 
             var go = new GameObject("JJK_DischargeBeam");
-            var b2 = go.AddComponent<DischargeBeam>();
-            b2.a = from;
-            b2.b = to;
-            b2.width = Mathf.Max(0.05f, width);
-            b2.power = power;
-            b2.phase = UE.Random.value * 10f;
+            var beam = go.AddComponent<DischargeBeam>();
+            beam.a = from;
+            beam.b = to;
+            beam.width = Mathf.Max(0.05f, width);
+            beam.power = power;
+            beam.phase = UE.Random.value * 10f;
 
-            Color cyan = DischargeEffect.Gold;
-            b2.outer = Fx.MakeSprite("JJK_BeamOuter", Fx.BeamSprite, new Color(cyan.r, cyan.g, cyan.b, 0.22f), 15);
-            b2.mid = Fx.MakeSprite("JJK_BeamMid", Fx.SolidBeamSprite, new Color(1f, 0.9f, 0.55f, 0.95f), 16);
-            b2.core = Fx.MakeSprite("JJK_BeamCore", Fx.SolidBeamSprite, UE.Color.white, 17);
-            b2.Apply();
+            Color gold = DischargeEffect.Gold;
+            beam.outer = Fx.MakeSprite("JJK_BeamOuter", Fx.BeamSprite, new Color(gold.r, gold.g, gold.b, 0.22f), 15);
+            beam.mid = Fx.MakeSprite("JJK_BeamMid", Fx.SolidBeamSprite, new Color(1f, 0.9f, 0.55f, 0.95f), 16);
+            beam.core = Fx.MakeSprite("JJK_BeamCore", Fx.SolidBeamSprite, UE.Color.white, 17);
+            beam.Apply();
 
             Vector2 d = to - from;
             float len = d.magnitude;
