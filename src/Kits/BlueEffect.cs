@@ -165,8 +165,8 @@ namespace JJKCards.Kits
 				Vector2 to = c - (Vector2)b.Go.transform.position;
 				if (to.magnitude > R) continue;
 				// Bullets turn toward the core without changing speed.
-				Vector2 v2 = b.Move.velocity;
-				Vector3 turned = Vector3.RotateTowards(v2, to.normalized * v2.magnitude, 6f * mult * dt, 0f);
+				Vector2 vel = b.Move.velocity;
+				Vector3 turned = Vector3.RotateTowards(vel, to.normalized * vel.magnitude, 6f * mult * dt, 0f);
 				b.Move.velocity = new Vector3(turned.x, turned.y, b.Move.velocity.z);
 			}
 

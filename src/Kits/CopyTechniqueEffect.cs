@@ -43,8 +43,7 @@ namespace JJKCards.Kits
             if (!Core.BodyVisibility.Visible(p)) return;
             Vector2 pos = p.transform.position;
             Core.FxPopup.Show(pos + Vector2.up * 1.9f, blast ? "txt_blastaway" : "txt_dontmove", 4.2f, new Color(0.85f, 0.75f, 1f, 1f), 1.1f, 0.7f);
-            var privC = new Color(0.75f, 0.6f, 1f, 0.9f);
-            Core.Fx.Ring(pos, 0.4f, 4.5f, privC, 0.3f);
+            Core.Fx.Ring(pos, 0.4f, 4.5f, new Color(0.75f, 0.6f, 1f, 0.9f), 0.3f);
             Core.Fx.Ring(pos, 0.4f, 3f, new Color(0.95f, 0.9f, 1f, 0.9f), 0.22f);
         }
     }

@@ -33,8 +33,8 @@ namespace JJKCards.Kits
             {
                 int n = Core.Copies.Extra(player, "Black Flash");
                 float max = Mathf.Clamp01(Plugin.BlackFlashMaxChance.Value + Mathf.Max(0f, Plugin.BlackFlashMaxPerCopy.Value) * n);
-                float baseC = Plugin.BlackFlashChance.Value + Mathf.Max(0f, Plugin.BlackFlashChancePerCopy.Value) * n + (GetComponent<ResonantFlashEffect>() != null ? Mathf.Max(0f, Plugin.RFChanceBonus.Value) : 0f);
-                return Mathf.Min(max, Mathf.Clamp01(baseC) + flashBonus);
+                float baseChance = Plugin.BlackFlashChance.Value + Mathf.Max(0f, Plugin.BlackFlashChancePerCopy.Value) * n + (GetComponent<ResonantFlashEffect>() != null ? Mathf.Max(0f, Plugin.RFChanceBonus.Value) : 0f);
+                return Mathf.Min(max, Mathf.Clamp01(baseChance) + flashBonus);
             }
         }
 
@@ -126,9 +126,9 @@ namespace JJKCards.Kits
             Vector2 d = new Vector2(dx, dy);
             GamefeelManager.GameFeel(d * 3f); // everyone feels the slam, seen or not
             // An unseen victim gets no visual; a seen one draws at their current position (or the sent point if unknown).
-            var tv = Util.Players.ById(targetID);
-            if (tv != null && !Core.BodyVisibility.Visible(tv)) return;
-            Vector2 p = tv != null ? (Vector2)tv.transform.position : new Vector2(x, y);
+            var target = Util.Players.ById(targetID);
+            if (target != null && !Core.BodyVisibility.Visible(target)) return;
+            Vector2 p = target != null ? (Vector2)target.transform.position : new Vector2(x, y);
             var red = new Color(FlashRed.r, FlashRed.g, FlashRed.b, 0.9f);
             var black = new Color(0.02f, 0f, 0.01f, 1f);
             Core.Fx.Flash(p, 5.5f, new Color(1f, 0.15f, 0.15f, 0.8f), 0.2f);

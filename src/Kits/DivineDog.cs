@@ -101,10 +101,10 @@ namespace JJKCards.Kits
             }
             Place();
             if (!JJKCards.Core.BodyVisibility.Visible(Owner)) return;
-            var o = pos + Vector2.up * (Big ? 0.8f : 0.4f);
-            JJKCards.Core.Fx.Flash(o, Big ? 3.6f : 1.8f, new Color(0.10f, 0.05f, 0.18f, 0.8f), 0.25f);
-            JJKCards.Core.Fx.Sparks(o, Vector2.up, 120f, Big ? 10 : 5, 2f, Big ? 8f : 5f, new Color(0.25f, 0.15f, 0.4f, 0.9f), 0.35f, 0.14f);
-            if (Big) JJKCards.Core.Fx.Ring(o, 0.5f, 4f, new Color(0.9f, 0.9f, 1f, 0.8f), 0.35f);
+            var at = pos + Vector2.up * (Big ? 0.8f : 0.4f);
+            JJKCards.Core.Fx.Flash(at, Big ? 3.6f : 1.8f, new Color(0.10f, 0.05f, 0.18f, 0.8f), 0.25f);
+            JJKCards.Core.Fx.Sparks(at, Vector2.up, 120f, Big ? 10 : 5, 2f, Big ? 8f : 5f, new Color(0.25f, 0.15f, 0.4f, 0.9f), 0.35f, 0.14f);
+            if (Big) JJKCards.Core.Fx.Ring(at, 0.5f, 4f, new Color(0.9f, 0.9f, 1f, 0.8f), 0.35f);
         }
 
         internal override void Cancel() => Vanish(puff: true);
@@ -268,8 +268,8 @@ namespace JJKCards.Kits
 
         private void PlaceFigure()
         {
-            var p = fig.Playing;
-            if ((p == "appear" || p == "bite") && !fig.Done) { }
+            var clip = fig.Playing;
+            if ((clip == "appear" || clip == "bite") && !fig.Done) { }
             else fig.Play(!grounded ? "leap" : moving ? "run" : "idle", 0.08f, restart: false);
             fig.Place(pos, facing, 1f, 0f);
             fig.Opacity = Mathf.Clamp01((life - age) / 0.25f);
@@ -298,7 +298,7 @@ namespace JJKCards.Kits
                 var r = Players.Radius(p) + reach;
                 if (((Vector2)p.transform.position - here).sqrMagnitude > r * r) continue;
                 var tech = TenShadowsEffect.TechOf(Owner);
-                var from = (new Vector2(facing, 0f) + Vector2.up * 0.6f).normalized;
+                var dir = (new Vector2(facing, 0f) + Vector2.up * 0.6f).normalized;
                 if (Big)
                 {
                     // Totality: each bite lands the technique's damage and smash; the Nth bite consumes the dog.
@@ -306,7 +306,7 @@ namespace JJKCards.Kits
                     var last = bitesLeft <= 0;
                     biteReadyAt = age + 0.45f;
                     if (last) done = true;
-                    if (tech != null) tech.HitPlayer(p, from, damage, knockback, 0.35f);
+                    if (tech != null) tech.HitPlayer(p, dir, damage, knockback, 0.35f);
                     if (Once.First("totalitybite")) Plugin.Log?.LogInfo($"Divine Dog Totality: first bite ({damage:0.#} damage on player {p.playerID}).");
                     TotalityEffect.RPCA_TotalityBite(CasterId, Id, p.playerID, here.x, here.y, last);
                     if (Players.Networked)
@@ -315,7 +315,7 @@ namespace JJKCards.Kits
                     return;
                 }
                 done = true;
-                if (tech != null) tech.HitPlayer(p, from, damage, knockback, 0.25f);
+                if (tech != null) tech.HitPlayer(p, dir, damage, knockback, 0.25f);
                 if (Once.First("dogbite")) Plugin.Log?.LogInfo($"Ten Shadows: first Divine Dog bite ({damage:0.#} damage on player {p.playerID}).");
                 TenShadowsEffect.RPCA_DogBite(CasterId, Id, p.playerID, here.x, here.y);
                 if (Players.Networked)

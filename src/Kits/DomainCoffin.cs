@@ -16,7 +16,7 @@ namespace JJKCards.Kits
         private float finale;
         private float heatTimer;
         private float emberTimer;
-        private bool flames;
+        private bool withFlames;
 
         protected override Color Tint => DomainEffect.LavaOrange;
         protected override string NameSprite => "dn_coffin";
@@ -26,7 +26,7 @@ namespace JJKCards.Kits
         {
             heat = Mathf.Max(0f, a);
             finale = Mathf.Max(0f, b);
-            flames = (c & 1) != 0;
+            withFlames = (c & 1) != 0;
         }
 
         protected override void BuildWorld()
@@ -63,7 +63,7 @@ namespace JJKCards.Kits
                 SureHit.Tick(caster, heated, heat, 0f, 0);
                 // With the flames flag, the caster's Disaster Flames ignite everyone inside.
                 DisasterFlamesEffect flames =
-                    this.flames ? caster.GetComponent<DisasterFlamesEffect>() : null;
+                    withFlames ? caster.GetComponent<DisasterFlamesEffect>() : null;
                 if (flames != null)
                     foreach (Player p in Victims())
                         flames.Ignite(p, Plugin.FlamesSeconds.Value);

@@ -144,9 +144,9 @@ namespace JJKCards.Kits
         float ClashPower()
         {
             float power = 1f;
-            if (Guarantee.DomainRoutes.TryGetValue(TitleOf(Kind), out string[] technique))
+            if (Guarantee.DomainRoutes.TryGetValue(TitleOf(Kind), out string[] route))
             {
-                foreach (string piece in technique)
+                foreach (string piece in route)
                 {
                     int mine = Copies.Of(player, piece);
                     if (mine > 0) power += 1f + 0.25f * Mathf.Min(mine - 1, 2);
@@ -329,7 +329,7 @@ namespace JJKCards.Kits
             float fill = Mathf.Clamp01(Energy / Needed);
             float over = Mathf.Clamp01((Energy - Needed) / Mathf.Max(1f, Cap - Needed));
             int lit = Mathf.RoundToInt(fill * 14f);
-            Vector2 caster = transform.position;
+            Vector2 center = transform.position;
             float baseR = Players.Radius(player) + (ready ? 0.75f + 0.25f * over : 0.3f);
             for (int i = 0; i < meter.Count; i++)
             {
@@ -338,7 +338,7 @@ namespace JJKCards.Kits
                 if (!shown) continue;
                 float angle = ready ? Time.time * (1.5f + over) + i * Mathf.PI * 2f / 14f
                                     : Mathf.PI * (1.15f + 0.7f * i / 13f); // arc below the player
-                d.transform.position = new Vector3(caster.x + Mathf.Cos(angle) * baseR, caster.y + Mathf.Sin(angle) * baseR, 0f);
+                d.transform.position = new Vector3(center.x + Mathf.Cos(angle) * baseR, center.y + Mathf.Sin(angle) * baseR, 0f);
                 float pulse = ready ? 0.14f * (1f + 0.3f * Mathf.Sin(Time.time * 8f + i)) * (1f + 0.4f * over) : (i < lit ? 0.09f : 0.05f);
                 d.transform.localScale = new Vector3(pulse, pulse, 1f);
                 d.color = ready ? band : (i < lit ? new Color(band.r, band.g, band.b, 0.8f) : new Color(1f, 1f, 1f, 0.2f));
