@@ -70,11 +70,11 @@ internal static class BulletHitHookPatch
                 target = view != null ? view.GetComponent<Player>() : null;
             }
 
-            bool targetOn = target != null && target != attacker && target.teamID != attacker.teamID
+            bool livingEnemy = target != null && target != attacker && target.teamID != attacker.teamID
                 && target.data != null && !target.data.dead;
-            bool empowers = targetOn && !wasBlocked && (target.data.block == null || !target.data.block.IsBlocking());
+            bool empowers = livingEnemy && !wasBlocked && (target.data.block == null || !target.data.block.IsBlocking());
             EmpowerTag tag = __instance.GetComponent<EmpowerTag>();
-            if (tag != null && !tag.Spent && tag.Effect != null && (viewID == -1 || targetOn))
+            if (tag != null && !tag.Spent && tag.Effect != null && (viewID == -1 || livingEnemy))
             {
                 tag.Spent = true;
                 if (viewID == -1)

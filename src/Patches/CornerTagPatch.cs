@@ -42,9 +42,9 @@ namespace JJKCards.Patches
         /// words, or its first letters when it is a single word.</summary>
         internal static string Fallback(string section)
         {
-            string nm = (section ?? "").Trim().ToUpperInvariant();
-            if (nm.Length <= MaxTagChars) return nm;
-            string[] words = nm.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string name = (section ?? "").Trim().ToUpperInvariant();
+            if (name.Length <= MaxTagChars) return name;
+            string[] words = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length > 1)
             {
                 string s = "";
@@ -52,7 +52,7 @@ namespace JJKCards.Patches
                     if (s.Length < MaxTagChars) s += w[0];
                 return s;
             }
-            return nm.Substring(0, MaxTagChars);
+            return name.Substring(0, MaxTagChars);
         }
 
         // The tag is cosmetic: when CustomCard.Start cannot be found the patch is
@@ -130,29 +130,29 @@ namespace JJKCards.Patches
                 textRect.localRotation = Quaternion.identity;
                 textRect.localScale = Vector3.one;
 
-                TextMeshProUGUI tag_ = textGo.AddComponent<TextMeshProUGUI>();
-                if (label.font != null) tag_.font = label.font;
-                tag_.raycastTarget = false;
-                tag_.enableWordWrapping = false;
-                tag_.overflowMode = TextOverflowModes.Overflow;
-                tag_.enableAutoSizing = false;
-                tag_.richText = false;                 // ModName text is taken verbatim
-                tag_.fontStyle = FontStyles.Bold;
-                tag_.characterSpacing = Tracking;
-                tag_.alignment = TextAlignmentOptions.Center;
-                tag_.margin = Vector4.zero;
-                tag_.color = TextColor;
-                tag_.text = tag;
+                TextMeshProUGUI tagText = textGo.AddComponent<TextMeshProUGUI>();
+                if (label.font != null) tagText.font = label.font;
+                tagText.raycastTarget = false;
+                tagText.enableWordWrapping = false;
+                tagText.overflowMode = TextOverflowModes.Overflow;
+                tagText.enableAutoSizing = false;
+                tagText.richText = false;              // ModName text is taken verbatim
+                tagText.fontStyle = FontStyles.Bold;
+                tagText.characterSpacing = Tracking;
+                tagText.alignment = TextAlignmentOptions.Center;
+                tagText.margin = Vector4.zero;
+                tagText.color = TextColor;
+                tagText.text = tag;
 
-                tag_.fontSize = MaxFont;
-                float box = MaxTileWidth - 2f * PadX, preferred = tag_.GetPreferredValues(tag).x;
+                tagText.fontSize = MaxFont;
+                float box = MaxTileWidth - 2f * PadX, preferred = tagText.GetPreferredValues(tag).x;
                 if (preferred > box && preferred > 0.01f)
                 {
                     // One pass at the ratio, floored at the minimum size.
-                    tag_.fontSize = Mathf.Max(MinFont, MaxFont * box / preferred);
-                    preferred = tag_.GetPreferredValues(tag).x;
+                    tagText.fontSize = Mathf.Max(MinFont, MaxFont * box / preferred);
+                    preferred = tagText.GetPreferredValues(tag).x;
                 }
-                tile.sizeDelta = new Vector2(Mathf.Clamp(preferred + 2f * 18f, MinTileWidth, MaxTileWidth), TileHeight);
+                tile.sizeDelta = new Vector2(Mathf.Clamp(preferred + 2f * PadX, MinTileWidth, MaxTileWidth), TileHeight);
 
                 label.enabled = false;
             }

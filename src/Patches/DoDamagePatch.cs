@@ -53,8 +53,8 @@ internal static class DoDamagePatch
                 return false;
             }
 
-            MiracleEffect gojo = ___data.GetComponent<MiracleEffect>();
-            if (gojo != null && !gojo.Intercept(ref damage, lethal, ignoreBlock))
+            MiracleEffect miracle = ___data.GetComponent<MiracleEffect>();
+            if (miracle != null && !miracle.Intercept(ref damage, lethal, ignoreBlock))
             {
                 return false;
             }
@@ -131,10 +131,10 @@ internal static class DiePatch
             return;
         }
 
-        MiracleEffect gojo = ___data.GetComponent<MiracleEffect>();
-        if (gojo != null)
+        MiracleEffect miracle = ___data.GetComponent<MiracleEffect>();
+        if (miracle != null)
         {
-            gojo.OnDied();
+            miracle.OnDied();
         }
     }
 }
@@ -153,10 +153,10 @@ internal static class DiePhoenixPatch
             return;
         }
 
-        MiracleEffect gojo = ___data.GetComponent<MiracleEffect>();
-        if (gojo != null)
+        MiracleEffect miracle = ___data.GetComponent<MiracleEffect>();
+        if (miracle != null)
         {
-            gojo.OnDied();
+            miracle.OnDied();
         }
     }
 }
