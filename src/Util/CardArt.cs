@@ -473,7 +473,6 @@ namespace JJKCards.Util
         // across the band, a bright core, a wide halo and a thin trailing line
         internal static Color32[] BandPixels()
         {
-            const float core = CoreSigma, halo = HaloSigma, trailOff = TrailOffset, trail = TrailSigma;
             var px = new Color32[BandTexW * BandTexH];
             float k = Mathf.Tan(SlantDeg * Mathf.Deg2Rad);
             float ct = Mathf.Cos(SlantDeg * Mathf.Deg2Rad);
@@ -485,13 +484,13 @@ namespace JJKCards.Util
                 {
                     float u = (x + 0.5f) / BandTexW;
                     float o = ((u - 0.5f) * BandW - y * k) * ct;
-                    float g = Mathf.Exp(-Sq(o / core));
-                    float e = Mathf.Exp(-Sq(o / halo));
-                    float tr = Mathf.Exp(-Sq((o + trailOff) / trail));
-                    float a = 0.4f * g + 0.6f * e + BandAlphaHover * tr;
+                    float g = Mathf.Exp(-Sq(o / CoreSigma));
+                    float e = Mathf.Exp(-Sq(o / HaloSigma));
+                    float tr = Mathf.Exp(-Sq((o + TrailOffset) / TrailSigma));
+                    float a = 0.4f * g + 0.6f * e + 0.3f * tr;
                     Color c = Palette(o / 175.5f + 0.2f * (y / (BandH / 2f)));
                     c = Color.Lerp(c, Color.white, Mathf.Max(g, tr) * 0.8f); // lit lobe white
-                    a *= Smooth(0f, BandAlpha, v) * Smooth(0f, BandAlpha, 1f - v)
+                    a *= Smooth(0f, 0.24f, v) * Smooth(0f, 0.24f, 1f - v)
                        * Smooth(0f, 0.14f, u) * Smooth(0f, 0.14f, 1f - u);
                     c.a = Mathf.Clamp01(a);
                     px[py * BandTexW + x] = c;
@@ -534,8 +533,8 @@ namespace JJKCards.Util
                 {
                     float u = (i + 0.5f) / GlintTex * 2f - 1f;
                     float r = Mathf.Sqrt(u * u + v * v);
-                    float s = Mathf.Exp(-Sq(v / 0.05f)) * Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(u)), SweepHover)
-                            + Mathf.Exp(-Sq(u / 0.05f)) * Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(v)), SweepHover);
+                    float s = Mathf.Exp(-Sq(v / 0.05f)) * Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(u)), 2.2f)
+                            + Mathf.Exp(-Sq(u / 0.05f)) * Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(v)), 2.2f);
                     float a = Mathf.Clamp01(Mathf.Exp(-Sq(r / 0.16f)) + 0.9f * s) * (1f - Smooth(0.85f, 1f, r));
                     px[j * GlintTex + i] = new Color(1f, 1f, 1f, a);
                 }
@@ -618,9 +617,9 @@ namespace JJKCards.Util
                 bool onBright = false;
                 for (int i = layers - 1; i >= 0; i--)
                 {
-                    var L = spec[i];
-                    if (x < L.X || x >= L.X + L.W || y < L.Y || y >= L.Y + L.H) continue;
-                    Color? p = sample(i, (x - L.X) / L.W, 1f - (y - L.Y) / L.H);
+                    var layer = spec[i];
+                    if (x < layer.X || x >= layer.X + layer.W || y < layer.Y || y >= layer.Y + layer.H) continue;
+                    Color? p = sample(i, (x - layer.X) / layer.W, 1f - (y - layer.Y) / layer.H);
                     if (p != null && p.Value.a > 0.59f)
                     {
                         onBright = p.Value.r + p.Value.g + p.Value.b > 1.18f;
