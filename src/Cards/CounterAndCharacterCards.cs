@@ -1,6 +1,5 @@
 using JJKCards.Core;
 using JJKCards.Kits;
-using UnboundLib;
 using UnboundLib.Cards;
 using UnityEngine;
 

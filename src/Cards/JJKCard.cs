@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using UnboundLib.Cards;
 using UnityEngine;
 using JJKCards.Core;

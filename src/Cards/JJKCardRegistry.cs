@@ -1,9 +1,5 @@
-using System;
-using UnboundLib;
 using UnboundLib.Cards;
-using UnityEngine;
 using JJKCards.Core;
-using JJKCards.Kits;
 
 namespace JJKCards.Cards {
     internal static class JJKCardRegistry {

@@ -1,6 +1,4 @@
 using JJKCards.Kits;
-using UnboundLib;
-using UnboundLib.Cards;
 using UnityEngine;
 
 namespace JJKCards.Cards
