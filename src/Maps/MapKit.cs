@@ -102,15 +102,15 @@ namespace JJKCards.Maps
                 if (t == null || !t.IsDefined(typeof(MapKitDataAttribute), false)) continue;
                 try
                 {
-                    var build = t.GetMethod("Build", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, null) as MapKitMap;
-                    if (build != null && !string.IsNullOrEmpty(build.Key))
+                    var map = t.GetMethod("Build", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, null) as MapKitMap;
+                    if (map != null && !string.IsNullOrEmpty(map.Key))
                     {
                         // several maps of one mod must not share a key or a map id, or they
                         // overwrite each other's .map file
-                        if (Maps.Exists(o => o.Key == build.Key || (o.DressId ?? o.Id) == (build.DressId ?? build.Id)))
-                            Log?.LogWarning($"[MAPS] {t.Name}: key '{build.Key}' or id '{build.DressId ?? build.Id}' is already used by another map; skipped");
+                        if (Maps.Exists(o => o.Key == map.Key || (o.DressId ?? o.Id) == (map.DressId ?? map.Id)))
+                            Log?.LogWarning($"[MAPS] {t.Name}: key '{map.Key}' or id '{map.DressId ?? map.Id}' is already used by another map; skipped");
                         else
-                            Maps.Add(build);
+                            Maps.Add(map);
                     }
                     else Log?.LogWarning($"[MAPS] {t.Name} has no usable Build()");
                 }
@@ -239,8 +239,8 @@ namespace JJKCards.Maps
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static byte[] Serialize(MapKitMap m)
         {
-            var json = MapKitCamera.Run<MapsExt.CustomMap>(() => BuildCustomMap(m));
-            return SerializeJson(json);
+            var customMap = MapKitCamera.Run<MapsExt.CustomMap>(() => BuildCustomMap(m));
+            return SerializeJson(customMap);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -379,10 +379,10 @@ namespace JJKCards.Maps
         internal static T Run<T>(Func<T> build)
         {
             GameObject go = null;
-            var cam = MainCam.instance;
+            var previous = MainCam.instance;
             try
             {
-                if (cam == null || cam.cam == null)
+                if (previous == null || previous.cam == null)
                 {
                     go = new GameObject("dalvovik-mapkit-cam") { hideFlags = HideFlags.HideAndDontSave };
                     go.SetActive(false);
@@ -396,7 +396,7 @@ namespace JJKCards.Maps
             {
                 if (go != null)
                 {
-                    MainCam.instance = cam;
+                    MainCam.instance = previous;
                     UnityEngine.Object.DestroyImmediate(go);
                 }
             }
