@@ -358,12 +358,12 @@ internal sealed class MapKitArt : MonoBehaviour
                 bool on = o != null && o.activeInHierarchy;
                 it.R.enabled = on;
                 if (!on) return;
-                Transform os = o.transform;
-                Vector3 op = os.position, os2 = os.lossyScale;
+                Transform ot = o.transform;
+                Vector3 op = ot.position, oscale = ot.lossyScale;
                 it.T.position = new Vector3(op.x, op.y, SkinZ);
-                it.T.rotation = os.rotation;
-                it.T.localScale = new Vector3(it.Scale.x * Mathf.Abs(os2.x) / Mathf.Max(0.0001f, Mathf.Abs(it.L.W)),
-                                              it.Scale.y * Mathf.Abs(os2.y) / Mathf.Max(0.0001f, Mathf.Abs(it.L.H)), 1f);
+                it.T.rotation = ot.rotation;
+                it.T.localScale = new Vector3(it.Scale.x * Mathf.Abs(oscale.x) / Mathf.Max(0.0001f, Mathf.Abs(it.L.W)),
+                                              it.Scale.y * Mathf.Abs(oscale.y) / Mathf.Max(0.0001f, Mathf.Abs(it.L.H)), 1f);
                 return;
             }
         }
@@ -396,7 +396,7 @@ internal sealed class MapKitArt : MonoBehaviour
                     // The band travels across the period and fades in and out at its ends.
                     float local = Mathf.Repeat(l.M1 * t + l.M3, l.M2);
                     p.x += local - l.M2 * 0.5f;
-                    float soft = Mathf.Min(local, l.M2 - local) / (l.M2 * PaintPad);
+                    float soft = Mathf.Min(local, l.M2 - local) / (l.M2 * 0.15f);
                     a *= Mathf.Clamp01(soft);
                 }
                 break;
