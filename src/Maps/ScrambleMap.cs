@@ -84,12 +84,10 @@ namespace JJKCards.Maps
             Spawn(4, -12f, 10.6f);
             Spawn(5, 12f, 10.6f);
 
-            byte[] json = SerializeJson(new CustomMap(
+            return SerializeJson(new CustomMap(
                 MapId, MapName, "1.4.2",
                 new CustomMapSettings(new UnityEngine.Vector2(2700f, 1520f), 1520),
                 Objects.ToArray()));
-
-            return json;
         }
 
         // Serializes as MapsExt does; the overload is found by reflection so it
@@ -113,8 +111,8 @@ namespace JJKCards.Maps
 
             if (generic == null) throw new System.MissingMethodException("SerializationUtility.SerializeValue<T>(T, DataFormat, SerializationContext)");
 
-            object json = System.Enum.Parse(generic.GetParameters()[1].ParameterType, "JSON");
-            byte[] data = generic.MakeGenericMethod(typeof(CustomMap)).Invoke(null, new object[] { map, json, null }) as byte[];
+            object format = System.Enum.Parse(generic.GetParameters()[1].ParameterType, "JSON");
+            byte[] data = generic.MakeGenericMethod(typeof(CustomMap)).Invoke(null, new object[] { map, format, null }) as byte[];
 
             if (data == null || data.Length == 0) throw new System.InvalidOperationException("Map serialized to nothing.");
             return data;
