@@ -76,16 +76,16 @@ namespace JJKCards.Kits
         internal void CountHit(Player dealer)
         {
             if (!Valid(dealer, player)) return;
-            int did = dealer.playerID;
+            int dealerId = dealer.playerID;
             int copies = Copies.Extra(player, "Mahoraga");
             float cap = Mathf.Clamp(Plugin.MahoragaMax.Value + Mathf.Max(0f, Plugin.MahoragaMaxPerCopy.Value) * copies, 0f, 0.85f);
-            float cur = resist.TryGetValue(did, out float r) ? r : 0f;
+            float cur = resist.TryGetValue(dealerId, out float r) ? r : 0f;
             if (cur >= cap - 0.0001f) return;                    // fully adapted to this dealer
 
-            int count = hits.TryGetValue(did, out int h) ? h + 1 : 1;
-            if (count < HitsPerTurn) { hits[did] = count; return; }
-            hits[did] = 0;
-            resist[did] = Mathf.Min(cap, cur + Mathf.Max(0f, Plugin.MahoragaStep.Value + Mathf.Max(0f, Plugin.MahoragaStepPerCopy.Value) * copies));
+            int count = hits.TryGetValue(dealerId, out int h) ? h + 1 : 1;
+            if (count < HitsPerTurn) { hits[dealerId] = count; return; }
+            hits[dealerId] = 0;
+            resist[dealerId] = Mathf.Min(cap, cur + Mathf.Max(0f, Plugin.MahoragaStep.Value + Mathf.Max(0f, Plugin.MahoragaStepPerCopy.Value) * copies));
             Turn();
         }
 

@@ -121,9 +121,9 @@ namespace JJKCards.Kits
                 var dist = off.magnitude;
                 if (dist > r + Players.Radius(p)) continue;
                 var dir = new Vector2(Mathf.Abs(off.x) > 0.05f ? Mathf.Sign(off.x) : (UnityEngine.Random.value < 0.5f ? -1f : 1f), 0.35f).normalized;
-                var fall = Mathf.Lerp(1f, 0.55f, Mathf.Clamp01(dist / r));
+                var falloff = Mathf.Lerp(1f, 0.55f, Mathf.Clamp01(dist / r));
                 eff.HitPlayer(p, dir, Mathf.Max(0f, Plugin.ElephantSplashDamage.Value), 0f, 0.4f);
-                var l = Mathf.Max(0f, Plugin.ElephantSplashLaunch.Value) * fall;
+                var l = Mathf.Max(0f, Plugin.ElephantSplashLaunch.Value) * falloff;
                 if (HeavenlyRestrictionEffect.Has(p)) l *= Mathf.Clamp01(1f - Plugin.HRKnockbackResist.Value);
                 if (l > 0.1f) Launch.Send(p, dir * l, 0.45f);
             }
@@ -269,12 +269,12 @@ namespace JJKCards.Kits
 
             // Shadow pool on the ground under it: small and faint while high, large and dark at landing.
             var shPos = new Vector2(x, landY - 1.035f);
-            var e = Mathf.Lerp(0.6f, 4.2f, t);
+            var size = Mathf.Lerp(0.6f, 4.2f, t);
             shadow.transform.position = new Vector3(shPos.x, shPos.y, 0f);
-            shadow.transform.localScale = new Vector3(e * 1.4f, e * 0.45f, 1f);
+            shadow.transform.localScale = new Vector3(size * 1.4f, size * 0.45f, 1f);
             shadow.color = new Color(0.05f, 0.02f, 0.12f, Mathf.Lerp(0.2f, 0.75f, t) * fade);
             rim.transform.position = shadow.transform.position;
-            rim.transform.localScale = new Vector3(e * 1.2f, e * 0.36f, 1f);
+            rim.transform.localScale = new Vector3(size * 1.2f, size * 0.36f, 1f);
             rim.color = new Color(0.6f, 0.42f, 1f, Mathf.Lerp(0.15f, 0.6f, t) * fade);
         }
 
