@@ -3,7 +3,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using JJKCards.Core;
-using JJKCards.Kits;
 using JJKCards.Util;
 using UnboundLib;
 using UnboundLib.Networking;
@@ -93,7 +92,7 @@ namespace JJKCards.Kits
         void CheckNearMisses()
         {
             float enter = BubbleRadius + JJKCards.Util.Players.Radius(player);
-            float rEnter = enter * enter;
+            float enterSq = enter * enter;
             UnityEngine.Vector2 me = transform.position;
 
             foreach (Bullets.Entry e in Bullets.All())
@@ -101,7 +100,7 @@ namespace JJKCards.Kits
                 if (!Bullets.IsEnemyOf(e, player)) continue;
                 if (counted.Contains(e.Id)) continue;            // already sidestepped
                 float d = (((UnityEngine.Vector2)e.Go.transform.position) - me).sqrMagnitude;
-                if (d <= rEnter)
+                if (d <= enterSq)
                     inBubble.Add(e.Id);
                 else if (inBubble.Remove(e.Id))
                 {
@@ -126,7 +125,7 @@ namespace JJKCards.Kits
             glow = 0.6f;
             Sfx.Play("miracle", 0.45f, 1.3f);
             if (Players.Networked)
-                NetworkingManager.RPC_Others(typeof(MiracleEffect), nameof(RPCA_Earned), (object)player.playerID);
+                NetworkingManager.RPC_Others(typeof(MiracleEffect), nameof(RPCA_Earned), player.playerID);
         }
 
         [UnboundRPC]
@@ -234,7 +233,7 @@ namespace JJKCards.Kits
         {
             if (!Alive || Nullified) return;
             readyAt = UnityEngine.Time.time + UnityEngine.Mathf.Max(0.1f, Plugin.VolleyCooldown.Value) * AttackSpeedFactor(Gun);
-            UnityEngine.Vector2 dir = aim.sqrMagnitude > 0.01f ? (UnityEngine.Vector2)aim.normalized : UnityEngine.Vector2.right;
+            UnityEngine.Vector2 dir = aim.sqrMagnitude > 0.01f ? aim.normalized : UnityEngine.Vector2.right;
 
             // The volley spawns just ahead of the caster, pulled short of any wall in the way.
             UnityEngine.Vector2 origin = transform.position;
@@ -255,8 +254,8 @@ namespace JJKCards.Kits
             RPCA_Volley(player.playerID, first, count, spawn.x, spawn.y, angle, spread);
             if (Players.Networked)
                 NetworkingManager.RPC_Others(typeof(NailVolleyEffect), nameof(RPCA_Volley),
-                    (object)player.playerID, (object)first, (object)count, (object)spawn.x, (object)spawn.y,
-                    (object)angle, (object)spread);
+                    player.playerID, first, count, spawn.x, spawn.y,
+                    angle, spread);
         }
 
         [UnboundRPC]

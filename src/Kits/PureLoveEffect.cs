@@ -85,7 +85,7 @@ namespace JJKCards.Kits
             RPCA_PureLove(player.playerID, target.playerID, sendDir.x, sendDir.y);
             if (Players.Networked)
                 NetworkingManager.RPC_Others(typeof(PureLoveEffect), nameof(RPCA_PureLove),
-                    (object)player.playerID, (object)target.playerID, (object)sendDir.x, (object)sendDir.y);
+                    player.playerID, target.playerID, sendDir.x, sendDir.y);
         }
 
         // ---------------------------------------------------- heart
@@ -96,10 +96,10 @@ namespace JJKCards.Kits
 
             if (show && heart == null)
             {
-                var s = Fx.Sprite("love_heart");
+                var sprite = Fx.Sprite("love_heart");
                 halo  = Fx.MakeSprite("JJK_LoveHalo", Visuals.GlowSprite, Love, 25);
-                heart = Fx.MakeSprite("JJK_LoveHeart", s ?? Visuals.DotSprite,
-                                      s != null ? UnityEngine.Color.white : Love, 26);
+                heart = Fx.MakeSprite("JJK_LoveHeart", sprite ?? Visuals.DotSprite,
+                                      sprite != null ? UnityEngine.Color.white : Love, 26);
             }
             if (heart == null) return;
             heart.enabled = halo.enabled = show;
@@ -149,9 +149,9 @@ namespace JJKCards.Kits
                 // Her actual strike animation when she is available. The FX-only fallback keeps
                 // the effect readable if the character visual has already been destroyed.
                 var rika = caster.GetComponent<RikaEffect>();
-                UnityEngine.Vector2 sd = new UnityEngine.Vector2(dx, dy);
+                UnityEngine.Vector2 strikeDir = new UnityEngine.Vector2(dx, dy);
                 float faceX = dx < 0f ? -1f : 1f;
-                if (rika == null || !rika.PlayStrikeVisual(sd))
+                if (rika == null || !rika.PlayStrikeVisual(strikeDir))
                     Shiki.ShikiFx.Manifest("rika", "manifest", 1.1f, cp + new UnityEngine.Vector2(-faceX, 0.95f), faceX, 0.9f, 10);
                 Fx.Ring(cp, 0.3f, 3.2f, Love, 0.35f);
                 for (int i = 0; i < 5; i++) Fx.Star(cp + UnityEngine.Random.insideUnitCircle * 1.4f,
