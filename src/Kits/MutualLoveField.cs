@@ -45,9 +45,9 @@ namespace JJKCards.Kits
             var sword = Fx.Sprite("dm_katana", 0.5f, 0f) ?? Visuals.GlowSprite;
             for (int i = 0; i < 12; i++)
             {
-                float srx = Random.Range(-0.85f, 0.85f);
-                float lo = -Mathf.Sqrt(Mathf.Max(0f, 0.8f - srx * srx)) * 0.25f;
-                bladeAt.Add(new Vector2(srx, Random.Range(-0.75f, lo)));
+                float x = Random.Range(-0.85f, 0.85f);
+                float lo = -Mathf.Sqrt(Mathf.Max(0f, 0.8f - x * x)) * 0.25f;
+                bladeAt.Add(new Vector2(x, Random.Range(-0.75f, lo)));
                 blades.Add(Own("JJK_LoveBlade", sword, new Color(0.95f, 0.92f, 1f, 0.85f), 4));
             }
         }
@@ -62,8 +62,8 @@ namespace JJKCards.Kits
                 Vector2 p = center + bladeAt[i] * radius * k;
                 r.transform.position = new Vector3(p.x, p.y, 0f);
                 r.transform.rotation = Quaternion.Euler(0f, 0f, 180f + ((i % 3) - 1) * 8f);
-                float spr = radius * 0.16f * k;
-                r.transform.localScale = new Vector3(spr, spr, 1f);
+                float size = radius * 0.16f * k;
+                r.transform.localScale = new Vector3(size, size, 1f);
                 r.color = new Color(0.95f, 0.92f, 1f, 0.8f * fade);
             }
         }

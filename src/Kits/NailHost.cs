@@ -54,12 +54,12 @@ namespace JJKCards.Kits
         private SpriteRenderer MakeNail(Vector2 offset, float angle)
         {
             Sprite nail = Core.Fx.Sprite("nail", 0.5f, 0.5f);
-            Sprite spriteRef = nail ?? Core.Fx.StreakSprite;
-            SpriteRenderer sr = Core.Fx.MakeSprite("JJK_Nail", spriteRef,
+            Sprite sprite = nail ?? Core.Fx.StreakSprite;
+            SpriteRenderer sr = Core.Fx.MakeSprite("JJK_Nail", sprite,
                 nail != null ? Color.white : FallbackColor, 28, transform);
-            Vector2 src = spriteRef.bounds.size;
-            bool vertical = src.y > src.x;
-            float longSide = Mathf.Max(0.01f, Mathf.Max(src.x, src.y));
+            Vector2 size = sprite.bounds.size;
+            bool vertical = size.y > size.x;
+            float longSide = Mathf.Max(0.01f, Mathf.Max(size.x, size.y));
 
             // The sprite's long side is turned along the nail direction.
             Vector2 dir = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));

@@ -145,21 +145,21 @@ namespace JJKCards.Kits
             }
         }
 
-        private void Strike(Vector2 tp)
+        private void Strike(Vector2 targetPos)
         {
             done = true;
             var blocked = target.data.block != null && target.data.block.IsBlocking();
-            var diff = tp - pos;
-            var from = diff.sqrMagnitude > 0.0001f ? diff.normalized : Vector2.down;
+            var diff = targetPos - pos;
+            var dir = diff.sqrMagnitude > 0.0001f ? diff.normalized : Vector2.down;
             var tech = TenShadowsEffect.TechOf(Owner);
             if (!blocked && tech != null)
-                tech.HitPlayer(target, from, damage, 600f, 0.3f);
-            var lock_ = blocked ? 0f : lockSeconds;   // blocked Nue deals no damage and no stun
+                tech.HitPlayer(target, dir, damage, 600f, 0.3f);
+            var lockTime = blocked ? 0f : lockSeconds;   // blocked Nue deals no damage and no stun
             if (Once.First("nue")) Plugin.Log?.LogInfo($"Nue: first dive strike (player {target.playerID}, blocked {blocked}).");
-            TenShadowsEffect.RPCA_NueStrike(CasterId, Id, target.playerID, lock_);
+            TenShadowsEffect.RPCA_NueStrike(CasterId, Id, target.playerID, lockTime);
             if (Players.Networked)
                 UnboundLib.NetworkingManager.RPC_Others(typeof(TenShadowsEffect), nameof(TenShadowsEffect.RPCA_NueStrike),
-                    CasterId, Id, target.playerID, lock_);
+                    CasterId, Id, target.playerID, lockTime);
         }
     }
 }

@@ -48,8 +48,8 @@ namespace JJKCards.Kits
             if (perchFig != null)
             {
                 if (perchFig.Playing != "caw" || perchFig.Done) perchFig.Play("perch", 0.1f, false);
-                float shown = (HasVow ? 1f : 0.8f) * 0.95f;
-                perchFig.Place((Vector2)(gun.transform.position + Vector3.up * (0.1f + 0.14f * shown)), flip, shown,
+                float scale = (HasVow ? 1f : 0.8f) * 0.95f;
+                perchFig.Place((Vector2)(gun.transform.position + Vector3.up * (0.1f + 0.14f * scale)), flip, scale,
                     Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg * 0.35f * flip);
                 perchFig.Tick(Time.deltaTime);
                 return;
@@ -353,8 +353,8 @@ namespace JJKCards.Kits
         private void Burst(Player target, float range)
         {
             int n = Orbs;
-            var cc = (Vector2)transform.position;
-            var tp = (Vector2)target.transform.position;
+            var center = (Vector2)transform.position;
+            var targetPos = (Vector2)target.transform.position;
             float radius = Util.Players.Radius(player);
             float width = Mathf.Clamp(Plugin.SupernovaWidth.Value, 0.05f, 1.5f);
             float spread = Mathf.Clamp(Plugin.SupernovaSpread.Value, 0f, 120f);
@@ -362,9 +362,9 @@ namespace JJKCards.Kits
             int hits = 0;
             for (int i = 0; i < n; i++)
             {
-                var o = OrbAt(cc, radius, spin, i, n);
-                if (Core.Technique.Blocked(cc, o, transform.root, null)) o = cc; // behind a map tile the orb cancels into the body
-                var dir = ShardDir(o, tp, spread, i, n);
+                var o = OrbAt(center, radius, spin, i, n);
+                if (Core.Technique.Blocked(center, o, transform.root, null)) o = center; // behind a map tile the orb cancels into the body
+                var dir = ShardDir(o, targetPos, spread, i, n);
                 var end = o + dir * Core.Technique.CastTerrain(o, dir, range, out _);
                 if (PlayerManager.instance == null) continue;
                 foreach (var victim in PlayerManager.instance.players)
@@ -375,9 +375,9 @@ namespace JJKCards.Kits
                     hits++;
                 }
             }
-            RPCA_Supernova(player.playerID, cc.x, cc.y, tp.x, tp.y, n, spin, range); // apply locally, then on the other clients
+            RPCA_Supernova(player.playerID, center.x, center.y, targetPos.x, targetPos.y, n, spin, range); // apply locally, then on the other clients
             if (Util.Players.Networked)
-                NetworkingManager.RPC_Others(typeof(SupernovaEffect), nameof(RPCA_Supernova), player.playerID, cc.x, cc.y, tp.x, tp.y, n, spin, range);
+                NetworkingManager.RPC_Others(typeof(SupernovaEffect), nameof(RPCA_Supernova), player.playerID, center.x, center.y, targetPos.x, targetPos.y, n, spin, range);
             if (Util.Once.First("supernova"))
                 Plugin.Log?.LogInfo($"Blood Supernova: first burst at player {target.playerID} ({n} shards, {hits} hits, {dmg:0.#} each).");
         }

@@ -85,8 +85,8 @@ namespace JJKCards.Kits
             Vector2 hitPoint;
             float clear = CastTerrain(origin, dir, muzzle, out hitPoint);
             Vector2 start = origin + dir * Mathf.Max(0f, Mathf.Min(muzzle, clear - 0.05f));
-            float r = Mathf.Max(2f, Plugin.BloodRange.Value);
-            float length = CastTerrain(start, dir, r, out hitPoint);
+            float range = Mathf.Max(2f, Plugin.BloodRange.Value);
+            float length = CastTerrain(start, dir, range, out hitPoint);
             Vector2 end = start + dir * length;
             float width = Mathf.Clamp(Plugin.BloodWidth.Value, 0.05f, 2f);
             float dmg = Mathf.Max(0f, Plugin.BloodDamage.Value
@@ -151,12 +151,12 @@ namespace JJKCards.Kits
             if (fx != null)
                 fx.readyAt = Time.time + Mathf.Max(0.3f, Recharge(caster));
             Util.Sfx.Play("piercing", 0.9f, UnityEngine.Random.Range(0.96f, 1.06f));
-            Vector2 start = new Vector2(ox, oy), e = new Vector2(ex, ey);
-            BloodBeamFx.Spawn(start, e, width);
-            Vector2 dir = (e - start).sqrMagnitude > 0.0001f ? (e - start).normalized : Vector2.right;
+            Vector2 start = new Vector2(ox, oy), end = new Vector2(ex, ey);
+            BloodBeamFx.Spawn(start, end, width);
+            Vector2 dir = (end - start).sqrMagnitude > 0.0001f ? (end - start).normalized : Vector2.right;
             Fx.Flash(start, 1.4f, new Color(1f, 0.25f, 0.3f, 0.85f), 0.12f);
-            Fx.Sparks(e, -dir, 120f, 10, 4f, 11f, Blood, 0.35f, 0.14f);
-            Fx.Flash(e, 1.1f, new Color(0.9f, 0.1f, 0.15f, 0.8f), 0.14f);
+            Fx.Sparks(end, -dir, 120f, 10, 4f, 11f, Blood, 0.35f, 0.14f);
+            Fx.Flash(end, 1.1f, new Color(0.9f, 0.1f, 0.15f, 0.8f), 0.14f);
         }
     }
 }

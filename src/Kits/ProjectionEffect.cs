@@ -79,8 +79,8 @@ public class ProjectionDash : MonoBehaviour {
 
     private Player? dasher;
     private int dasherID;
-    private Vector2 a;
-    private Vector2 b;
+    private Vector2 from;
+    private Vector2 to;
     private float freeze;
     private float timer;
     private int step;
@@ -97,8 +97,8 @@ public class ProjectionDash : MonoBehaviour {
         ProjectionDash d = go.AddComponent<ProjectionDash>();
         d.dasher = p;
         d.dasherID = p.playerID;
-        d.a = from;
-        d.b = to;
+        d.from = from;
+        d.to = to;
         d.freeze = Mathf.Clamp(freezeSeconds, 0f, 5f); // the 5s cap is a backstop, not the intent
         Active[p.playerID] = d;
 
@@ -138,7 +138,7 @@ public class ProjectionDash : MonoBehaviour {
     private bool DasherOk => dasher != null && dasher.data != null && !dasher.data.dead && dasher.gameObject.activeInHierarchy;
 
     private void DoStep(float u) {
-        Vector2 at = Vector2.Lerp(a, b, u);
+        Vector2 at = Vector2.Lerp(from, to, u);
         if (DasherOk) {
             Warp.MoveTo(dasher, at);
             Warp.SetVelocity(dasher, Vector2.zero);
@@ -216,8 +216,8 @@ public class FramedFx : MonoBehaviour {
         if (!visible) return;
         Vector2 at = target.transform.position;
         float r = Players.Radius(target);
-        float flip = Mathf.Clamp01(age / 0.08f); // the freeze takes, visibly
-        float s = r * 3.6f * Mathf.Lerp(1.25f, 1f, flip);
+        float settle = Mathf.Clamp01(age / 0.08f); // the freeze takes, visibly
+        float s = r * 3.6f * Mathf.Lerp(1.25f, 1f, settle);
         frame.transform.position = new Vector3(at.x, at.y, 0f);
         frame.transform.localScale = new Vector3(s, s, 1f);
         // The border flickers at 24 frames per second.
