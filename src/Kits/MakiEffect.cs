@@ -1,7 +1,6 @@
 using JJKCards.Core;
 using JJKCards.Util;
 using UnityEngine;
-using UnboundLib;
 
 namespace JJKCards.Kits
 {

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using HarmonyLib;
 using JJKCards.Core;
 using JJKCards.Util;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace JJKCards.Kits
 {

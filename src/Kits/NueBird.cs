@@ -1,4 +1,3 @@
-using HarmonyLib;
 using JJKCards.Core;
 using JJKCards.Util;
 using UnityEngine;

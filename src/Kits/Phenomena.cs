@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnboundLib;
-using UnboundLib.Cards;
 using UnboundLib.Networking;
 using UnityEngine;
 

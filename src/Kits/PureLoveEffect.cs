@@ -1,12 +1,9 @@
-using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using JJKCards.Core;
 using JJKCards.Util;
 using UnboundLib;
-using UnboundLib.Cards;
 using UnboundLib.Networking;
-using UnityEngine;
 
 namespace JJKCards.Kits
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using JJKCards.Core;
 using JJKCards.Util;
 using UnboundLib;
-using UnboundLib.Cards;
 using UnboundLib.GameModes;
 using UnboundLib.Networking;
 using UnityEngine;
