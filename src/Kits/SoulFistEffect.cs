@@ -120,13 +120,13 @@ public class SoulCrackFx : MonoBehaviour
     internal static void Set(Player t, int count, float seconds)
     {
         var fx = t.GetComponent<SoulCrackFx>() ?? t.gameObject.AddComponent<SoulCrackFx>();
-        fx.p = t;
+        fx.target = t;
         fx.count = count;
         fx.until = Time.time + seconds;
         fx.enabled = true;
     }
 
-    private Player p;
+    private Player target;
     private int count;
     private float until;
     private readonly List<SpriteRenderer> marks = new();
@@ -134,7 +134,7 @@ public class SoulCrackFx : MonoBehaviour
 
     private void Update()
     {
-        int want = p != null && count > 0 && Time.time < until && JJKCards.Core.BodyVisibility.Visible(p) ? count : 0;
+        int want = target != null && count > 0 && Time.time < until && JJKCards.Core.BodyVisibility.Visible(target) ? count : 0;
         while (marks.Count < want)
         {
             var m = JJKCards.Core.Fx.MakeSprite("JJK_SoulCrack",
@@ -144,7 +144,7 @@ public class SoulCrackFx : MonoBehaviour
             angles.Add(UnityEngine.Random.Range(0f, 360f));
         }
 
-        float r = p != null ? JJKCards.Util.Players.Radius(p) : 0.5f;
+        float r = target != null ? JJKCards.Util.Players.Radius(target) : 0.5f;
         for (int i = 0; i < marks.Count; i++)
         {
             var m = marks[i];
@@ -152,7 +152,7 @@ public class SoulCrackFx : MonoBehaviour
             m.enabled = i < want;
             if (!m.enabled) continue;
             float a = angles[i] * Mathf.Deg2Rad;
-            m.transform.position = (Vector2)p.transform.position + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r * 0.45f;
+            m.transform.position = (Vector2)target.transform.position + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r * 0.45f;
             m.transform.rotation = Quaternion.Euler(0f, 0f, angles[i] + 90f);
             float pulse = r * 0.8f * (1f + 0.08f * Mathf.Sin(Time.time * 14f + i));
             m.transform.localScale = new Vector3(pulse, pulse, 1f);
@@ -160,7 +160,7 @@ public class SoulCrackFx : MonoBehaviour
             m.color = new Color(SoulFistEffect.Soul.r, SoulFistEffect.Soul.g, SoulFistEffect.Soul.b, Mathf.Clamp01(left / 0.5f) * 0.95f);
         }
 
-        if (p == null || (count <= 0 && marks.Count == 0) || Time.time >= until + 0.1f) Destroy(this);
+        if (target == null || (count <= 0 && marks.Count == 0) || Time.time >= until + 0.1f) Destroy(this);
     }
 
     private void OnDestroy()

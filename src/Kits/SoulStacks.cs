@@ -4,9 +4,6 @@ using UnboundLib.Networking;
 using JJKCards.Util;
 using JJKCards.Core;
 using JJKCards.Shiki;
-using System;
-using Sirenix.Serialization;
-using System.Runtime.CompilerServices;
 
 namespace JJKCards.Kits
 {
@@ -52,14 +49,14 @@ namespace JJKCards.Kits
             if (!BodyVisibility.Visible(t)) return;
             Vector2 pos = t.transform.position;
             float r = Players.Radius(t);
-            Sprite sep = Fx.Sprite("dm_stitch") ?? Fx.SlashSprite;
+            Sprite stitch = Fx.Sprite("dm_stitch") ?? Fx.SlashSprite;
             Color teal = DomainEffect.SoulTeal;
             if (burst)
             {
                 Fx.Flash(pos, 5f, new Color(teal.r, teal.g, teal.b, 0.9f), 0.3f);
                 Fx.Ring(pos, 0.4f, r * 6f, new Color(0.9f, 1f, 0.95f, 0.9f), 0.35f);
                 for (int i = 0; i < 5; i++)
-                    Fx.Spawn(sep, pos + UnityEngine.Random.insideUnitCircle * r,
+                    Fx.Spawn(stitch, pos + UnityEngine.Random.insideUnitCircle * r,
                         UnityEngine.Random.Range(0f, 180f), r * 0.8f, r * 2.4f,
                         new Color(0.95f, 0.85f, 0.85f, 0.95f), 0.4f, 29);
                 return;
@@ -68,8 +65,8 @@ namespace JJKCards.Kits
             for (int i = 0; i < Mathf.Clamp(stacks, 1, 6); i++)
             {
                 float a = (i * 360f / Mathf.Max(1, needed) + UnityEngine.Time.time * 40f) * Mathf.Deg2Rad;
-                Vector2 o2 = pos + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r * 1.3f;
-                Fx.Spawn(sep, o2, a * Mathf.Rad2Deg + 90f, r * 0.7f, r * 0.9f,
+                Vector2 at = pos + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r * 1.3f;
+                Fx.Spawn(stitch, at, a * Mathf.Rad2Deg + 90f, r * 0.7f, r * 0.9f,
                     new Color(0.9f, 0.8f, 0.8f, 0.9f), 0.5f, 28);
             }
             Fx.Spawn(Visuals.GlowSprite, pos, 0, r * 1.5f, r * 3f,
