@@ -113,8 +113,8 @@ namespace JJKCards.Kits
                 {
                     var cur = (Vector2)Limitless.VelocityField.GetValue(player.data.playerVel);
                     var launch = new Vector2(vx, vy);
-                    float mass = Mathf.Max(0f, Vector2.Dot(cur, launch.normalized));
-                    Limitless.VelocityField.SetValue(player.data.playerVel, launch + launch.normalized * Mathf.Min(mass, 10f));
+                    float along = Mathf.Max(0f, Vector2.Dot(cur, launch.normalized));
+                    Limitless.VelocityField.SetValue(player.data.playerVel, launch + launch.normalized * Mathf.Min(along, 10f));
                 }
                 if (player.data.healthHandler != null)
                     player.data.healthHandler.flyingFor = Mathf.Max(player.data.healthHandler.flyingFor, 0.6f);
@@ -213,7 +213,7 @@ namespace JJKCards.Kits
             float dt = TimeHandler.deltaTime;
             float step = Plugin.RedSpeed.Value * dt;
             var from = (Vector2)transform.position;
-            var owner = Owner != null && Players.IsLocal(Owner.data);
+            var isOwner = Owner != null && Players.IsLocal(Owner.data);
             // A wall stops it where it sits - the burst happens there, rather
             // than at a convergence point the shot never reached.
             float toWall = Technique.CastTerrain(from, dir, step + 0.3f, out _);
@@ -223,7 +223,7 @@ namespace JJKCards.Kits
             travelled += step;
             core.transform.localScale = Vector3.one * (1.6f + 0.2f * Mathf.Sin(Time.time * 40f));
             if (Time.frameCount % 3 == 0) Fx.Flash(from, 0.9f, new Color(1f, 0.35f, 0.3f, 0.5f), 0.12f);
-            if (!owner)
+            if (!isOwner)
             {
                 // Only the owner decides the burst; other copies just fly and
                 // expire well past range.
@@ -438,23 +438,23 @@ namespace JJKCards.Kits
             // when they are networked or carving is turned off.
             for (int i = doomed.Count - 1; i >= 0; i--)
             {
-                var foe = doomed[i];
-                if (travelled + Radius < foe.At) continue;      // still short of it
-                if (foe.Go != null && foe.Go.activeInHierarchy)
+                var piece = doomed[i];
+                if (travelled + Radius < piece.At) continue;      // still short of it
+                if (piece.Go != null && piece.Go.activeInHierarchy)
                 {
                     // A burst on contact.
-                    var contact = origin + dir * (foe.At + Radius);
+                    var contact = origin + dir * (piece.At + Radius);
                     Fx.Flash(contact, 3f, new Color(0.8f, 0.5f, 1f, 0.8f), 0.3f);
-                    if (foe.Networked || !Plugin.PurpleCarves.Value) Erase(foe.Go);
+                    if (piece.Networked || !Plugin.PurpleCarves.Value) Erase(piece.Go);
                     else
                     {
                         // The crater scales with the orb's radius.
                         int n = Carve(() => Terrain.TerrainCarve.CarveCircle(
                             contact, Radius * Plugin.PurpleCraterScale.Value, Terrain.CarveFilter.All, 1.3f));
                         if (!loggedCarve) { loggedCarve = true; Plugin.Log?.LogInfo(
-                            "Hollow Purple crater on '" + foe.Go.name + "': " + n + " piece(s) carved."); }
+                            "Hollow Purple crater on '" + piece.Go.name + "': " + n + " piece(s) carved."); }
                         // Nothing left to carve here - clear it outright.
-                        if (n <= 0 && foe.Go.GetComponent<Terrain.DalvovikCarvedPiece>() == null) Erase(foe.Go);
+                        if (n <= 0 && piece.Go.GetComponent<Terrain.DalvovikCarvedPiece>() == null) Erase(piece.Go);
                     }
                 }
                 doomed.RemoveAt(i);

@@ -40,13 +40,13 @@ namespace JJKCards.Kits
                 knock *= Mathf.Clamp01(1f - Plugin.HRKnockbackResist.Value);
             }
             Vector2 outDir = (dir + Vector2.up * 0.4f).normalized;
-            Vector2 f1 = outDir * dealt;
-            Vector2 f2 = outDir * knock;
+            Vector2 hit = outDir * dealt;
+            Vector2 shove = outDir * knock;
 
-            StrawDollEffect.RPCA_NailBlast(target.playerID, player.playerID, f1.x, f1.y, f2.x, f2.y);
+            StrawDollEffect.RPCA_NailBlast(target.playerID, player.playerID, hit.x, hit.y, shove.x, shove.y);
             if (Players.Networked)
                 NetworkingManager.RPC_Others(typeof(StrawDollEffect), nameof(StrawDollEffect.RPCA_NailBlast),
-                    target.playerID, player.playerID, f1.x, f1.y, f2.x, f2.y);
+                    target.playerID, player.playerID, hit.x, hit.y, shove.x, shove.y);
 
             if (Util.Once.First("resonantflash"))
                 Plugin.Log?.LogInfo($"Resonant Flash: first resonance ({nails} nail(s), {dealt:0.#} damage on player {target.playerID}).");
