@@ -98,10 +98,10 @@ namespace JJKCards.Kits
         {
             if (caster == null) return;
             var first = NewSummonIds(count);
-            var target2 = target != null ? target.playerID : -1;
-            RPCA_Dogs(caster.playerID, first, count, target2, at.x, at.y, damage);
+            var targetID = target != null ? target.playerID : -1;
+            RPCA_Dogs(caster.playerID, first, count, targetID, at.x, at.y, damage);
             if (Players.Networked) NetworkingManager.RPC_Others(typeof(TenShadowsEffect), nameof(RPCA_Dogs),
-                caster.playerID, first, count, target2, at.x, at.y, damage);
+                caster.playerID, first, count, targetID, at.x, at.y, damage);
         }
 
         internal static void SendNue(Player caster, Player target, Vector2 at)
@@ -142,8 +142,8 @@ namespace JJKCards.Kits
                     var wall = CastTerrain(ownerPos, dir, want, out _);
                     off = Mathf.Sign(off) * Mathf.Max(0f, Mathf.Min(Mathf.Abs(off), wall - 0.55f));
                 }
-                var toTarget = target != null ? (target.transform.position.x >= x + off ? 1 : -1) : (off < 0f ? -1 : 1);
-                DivineDog.Spawn(caster, firstId + i, target, new Vector2(x + off, groundY), damage, toTarget);
+                var facing = target != null ? (target.transform.position.x >= x + off ? 1 : -1) : (off < 0f ? -1 : 1);
+                DivineDog.Spawn(caster, firstId + i, target, new Vector2(x + off, groundY), damage, facing);
             }
             Sfx.Play("dogs", 0.85f, UnityEngine.Random.Range(0.95f, 1.05f));
             if (Once.First("dogs"))

@@ -49,8 +49,8 @@ public class ToadEffect : JJKCards.Core.Technique
         }
         Vector2 anchor = transform.position;
         // base range plus a flat bonus per extra copy, so more copies mean more reach
-        int tank = Copies.Extra(player, "Toad");
-        float range = Mathf.Max(1f, Plugin.ToadRange.Value + Mathf.Max(0f, Plugin.ToadRangePerCopy.Value) * tank);
+        int copies = Copies.Extra(player, "Toad");
+        float range = Mathf.Max(1f, Plugin.ToadRange.Value + Mathf.Max(0f, Plugin.ToadRangePerCopy.Value) * copies);
         Player target = TenShadowsEffect.NearestEnemy(player, anchor, range, true, false, null);
         if (target == null)
         {
@@ -59,19 +59,19 @@ public class ToadEffect : JJKCards.Core.Technique
         bool wasBlocking = target.data.block != null && target.data.block.IsBlocking();
         if (!wasBlocking)
         {
-            Vector2 push = anchor - (Vector2)target.transform.position;
-            float dist = push.magnitude;
-            Vector2 pushDir = dist > 0.01f ? push / dist : Vector2.up;
-            HitPlayer(target, pushDir,
-                Mathf.Max(0f, Plugin.ToadDamage.Value + Mathf.Max(0f, Plugin.ToadDamagePerCopy.Value) * tank),
+            Vector2 pull = anchor - (Vector2)target.transform.position;
+            float dist = pull.magnitude;
+            Vector2 pullDir = dist > 0.01f ? pull / dist : Vector2.up;
+            HitPlayer(target, pullDir,
+                Mathf.Max(0f, Plugin.ToadDamage.Value + Mathf.Max(0f, Plugin.ToadDamagePerCopy.Value) * copies),
                 0f, 0.35f);
             // pull toward the block: at least 8, scaled by distance, capped (heavenly restriction still resists)
-            float vel = Mathf.Clamp(Plugin.ToadPullPerUnit.Value * dist, 8f, Mathf.Max(8f, Plugin.ToadPullMax.Value));
+            float speed = Mathf.Clamp(Plugin.ToadPullPerUnit.Value * dist, 8f, Mathf.Max(8f, Plugin.ToadPullMax.Value));
             if (HeavenlyRestrictionEffect.Has(target))
             {
-                vel *= Mathf.Clamp01(1f - Plugin.HRKnockbackResist.Value);
+                speed *= Mathf.Clamp01(1f - Plugin.HRKnockbackResist.Value);
             }
-            Launch.Send(target, (pushDir + Vector2.up * 0.28f).normalized * vel, 0.4f, false);
+            Launch.Send(target, (pullDir + Vector2.up * 0.28f).normalized * speed, 0.4f, false);
         }
         if (Once.First("toad")) { Plugin.Log?.LogInfo($"Toad: first tongue (player {target.playerID}, blocked {wasBlocking})."); }
         RPCA_Toad(player.playerID, target.playerID, !wasBlocking);
@@ -133,8 +133,8 @@ public class ToadTongueFx : MonoBehaviour
         }
         else
         {
-            Sprite box = Fx.Sprite("toad", 0.5f, 0.5f);
-            fx.toad = Fx.MakeSprite("JJK_Toad", box ?? Visuals.GlowSprite, (box != null) ? Color.white : new Color(0.12f, 0.08f, 0.2f, 0.95f), 20, go.transform);
+            Sprite art = Fx.Sprite("toad", 0.5f, 0.5f);
+            fx.toad = Fx.MakeSprite("JJK_Toad", art ?? Visuals.GlowSprite, (art != null) ? Color.white : new Color(0.12f, 0.08f, 0.2f, 0.95f), 20, go.transform);
         }
         fx.tongue = Fx.MakeSprite("JJK_ToadTongueBody", Fx.SolidBeamSprite, ToadEffect.TongueColor, 19, go.transform);
         fx.core = Fx.MakeSprite("JJK_ToadTongueCore", Fx.SolidBeamSprite, new Color(1f, 0.78f, 0.84f, 1f), 19, go.transform);

@@ -40,8 +40,8 @@ namespace JJKCards.Kits
             Vector2 myPos = transform.position;
             int toads = Core.Copies.Extra(player, "Toad");
             int nues = Core.Copies.Extra(player, "Nue");
-            float tt = Mathf.Max(1f, Plugin.TTRange.Value + Mathf.Max(0f, Plugin.ToadRangePerCopy.Value) * toads);
-            Player target = TenShadowsEffect.NearestEnemy(player, myPos, tt, true, false, null);
+            float range = Mathf.Max(1f, Plugin.TTRange.Value + Mathf.Max(0f, Plugin.ToadRangePerCopy.Value) * toads);
+            Player target = TenShadowsEffect.NearestEnemy(player, myPos, range, true, false, null);
             if (target == null) return;                       // nothing worth lashing out at
 
             bool shielded = target.data.block != null && target.data.block.IsBlocking();

@@ -37,10 +37,10 @@ namespace JJKCards.Kits
 
             // Origin belly-high, just below the caster's center; it faces the target.
             float bellyY = y - Players.Radius(caster) * 0.9f;
-            int dir = target != null ? (target.transform.position.x >= x ? 1 : -1)
+            int facing = target != null ? (target.transform.position.x >= x ? 1 : -1)
                 : (UnityEngine.Random.value < 0.5f ? -1 : 1);
 
-            DivineDog.Spawn(caster, id, target, new Vector2(x, bellyY), damage, dir, true, bites);
+            DivineDog.Spawn(caster, id, target, new Vector2(x, bellyY), damage, facing, true, bites);
             Sfx.Play("dogs", volume: 1f, pitch: 0.7f);   // a deep, heavy howl
             Sfx.Play("impact", volume: 0.5f, pitch: 0.6f); // a heavy opening thud
 
