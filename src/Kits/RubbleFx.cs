@@ -27,8 +27,8 @@ namespace JJKCards.Kits
                 chunk.transform.localScale = new Vector3(s, s, 1f);
                 chunk.transform.rotation = Quaternion.Euler(0f, 0f, Random.Range(0f, 360f));
                 fx.chunks.Add(chunk);
-                float dir = Random.Range(20f, 160f) * Mathf.Deg2Rad; // mostly outward/upward
-                fx.vel.Add(new Vector2(Mathf.Cos(dir), Mathf.Sin(dir)) * Random.Range(5f, 12f));
+                float angle = Random.Range(20f, 160f) * Mathf.Deg2Rad; // mostly outward/upward
+                fx.vel.Add(new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * Random.Range(5f, 12f));
                 fx.spin.Add(Random.Range(-540f, 540f));
             }
         }

@@ -45,14 +45,14 @@ namespace JJKCards.Kits
         {
             float fade = Fade;
             // the building rises out of the ground over the first third of a second
-            float c = Mathf.Clamp01(age / 0.35f);
-            c = 1f - (1f - c) * (1f - c);
+            float rise = Mathf.Clamp01(age / 0.35f);
+            rise = 1f - (1f - rise) * (1f - rise);
             float size = radius * 0.62f;
             if (shrine != null)
             {
-                shrine.transform.position = new Vector3(center.x, center.y - radius * 0.55f - (1f - c) * size * 0.6f, 0f);
+                shrine.transform.position = new Vector3(center.x, center.y - radius * 0.55f - (1f - rise) * size * 0.6f, 0f);
                 shrine.transform.localScale = new Vector3(size * k, size * k, 1f);
-                shrine.color = new Color(0.96f, 0.93f, 0.86f, 0.9f * fade * c);
+                shrine.color = new Color(0.96f, 0.93f, 0.86f, 0.9f * fade * rise);
             }
             if (shrineGlow != null)
             {

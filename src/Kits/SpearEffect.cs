@@ -207,15 +207,15 @@ namespace JJKCards.Kits
             while (links.Count < count)
                 links.Add(Fx.MakeSprite("JJK_ChainLink", Fx.Sprite("chain_link", 0.5f, 0.5f) ?? JJKCards.Util.Visuals.DotSprite, Color.white, 14, null));
 
-            Vector2 span2 = to - from;
-            float angle = Mathf.Atan2(span2.y, span2.x) * Mathf.Rad2Deg;
+            Vector2 offset = to - from;
+            float angle = Mathf.Atan2(offset.y, offset.x) * Mathf.Rad2Deg;
             for (int i = 0; i < links.Count; i++)
             {
                 SpriteRenderer link = links[i];
                 bool show = i < count;
                 link.enabled = show;
                 if (!show) continue;
-                Vector2 pos = from + span2 * ((i + 0.5f) / count);
+                Vector2 pos = from + offset * ((i + 0.5f) / count);
                 link.transform.position = new Vector3(pos.x, pos.y, 0f);
                 link.transform.rotation = Quaternion.Euler(0f, 0f, angle + (i % 2 == 0 ? 0f : 90f)); // faces alternate so the links read as a chain
                 link.transform.localScale = new Vector3(0.26f, 0.26f, 1f);

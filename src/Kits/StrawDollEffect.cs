@@ -46,10 +46,10 @@ public class StrawDollEffect : Technique {
         int have = NailHost.Count(target, player.playerID);
         if (have >= limit) return;
         Vector2 tp = target!.transform.position;
-        float hr = Players.Radius(target);
+        float bodyR = Players.Radius(target);
         Vector2 spot = hitPoint - tp;
-        if (spot.sqrMagnitude < 1e-4f) spot = UnityEngine.Random.insideUnitCircle * hr * 0.5f;
-        spot = Vector2.ClampMagnitude(spot, hr * 0.8f);
+        if (spot.sqrMagnitude < 1e-4f) spot = UnityEngine.Random.insideUnitCircle * bodyR * 0.5f;
+        spot = Vector2.ClampMagnitude(spot, bodyR * 0.8f);
         Vector2 flyDir = vel.sqrMagnitude > 0.01f ? vel : -spot;
         float angle = flyDir.sqrMagnitude > 1e-4f ? Mathf.Atan2(flyDir.y, flyDir.x) * Mathf.Rad2Deg : 0f;
         RPCA_Nail(player.playerID, target.playerID, have + 1, spot.x, spot.y, angle);

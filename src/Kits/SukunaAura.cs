@@ -14,7 +14,7 @@ namespace JJKCards.Kits
         private const int Bands = 4;
 
         private Player player;
-        private SukunaFingerEffect fx;
+        private SukunaFingerEffect finger;
         private SpriteRenderer glow;
         private float nextSlash;
         private readonly List<SpriteRenderer> bands = new List<SpriteRenderer>();
@@ -24,7 +24,7 @@ namespace JJKCards.Kits
             GameObject go = new GameObject("JJK_SukunaAura");
             SukunaAura aura = go.AddComponent<SukunaAura>();
             aura.player = p;
-            aura.fx = f;
+            aura.finger = f;
             aura.glow = Fx.MakeSprite("JJK_SukunaGlow", Util.Visuals.GlowSprite, new Color(0.5f, 0f, 0.03f, 0.55f), 9, go.transform);
             for (int i = 0; i < Bands; i++)
                 aura.bands.Add(Fx.MakeSprite("JJK_SukunaBand", Fx.SlashSprite, new Color(0.08f, 0f, 0.02f, 0.95f), 27, go.transform));
@@ -33,7 +33,7 @@ namespace JJKCards.Kits
 
         private void LateUpdate()
         {
-            bool show = fx != null && fx.Active && player != null && BodyVisibility.Visible(player);
+            bool show = finger != null && finger.Active && player != null && BodyVisibility.Visible(player);
             glow.enabled = show;
             foreach (SpriteRenderer band in bands) band.enabled = show;
             if (!show) return;

@@ -62,7 +62,7 @@ namespace JJKCards.Kits
             if (Once.First("unison"))
                 Plugin.Log?.LogInfo($"Unison Black Flash: first flash (+{bonus:0.#} damage on player {target.playerID}).");
 
-            Vector2 hitPos = (Vector2)target.transform.position;
+            Vector2 hitPos = target.transform.position;
             RPCA_Unison(player.playerID, target.playerID, hitPos.x, hitPos.y, dir.x, dir.y);
             if (Players.Networked) NetworkingManager.RPC_Others(typeof(UnisonEffect), nameof(RPCA_Unison), player.playerID, target.playerID, hitPos.x, hitPos.y, dir.x, dir.y);
         }
@@ -74,12 +74,12 @@ namespace JJKCards.Kits
             nextSpark = Time.time + 0.06f;
 
             float radius = Players.Radius(player);
-            Vector2 center = (Vector2)transform.position;
+            Vector2 center = transform.position;
             Vector2 at = center + UnityEngine.Random.insideUnitCircle.normalized * radius * UnityEngine.Random.Range(0.9f, 1.3f);
-            bool burst = UnityEngine.Random.value < 0.5f;
+            bool black = UnityEngine.Random.value < 0.5f;
             // Black or red sparks crackle round the player, with an occasional gold ring.
             Fx.Spark(at, (at - center).normalized * UnityEngine.Random.Range(1.5f, 3.5f), 0.14f,
-                burst ? new Color(0.05f, 0f, 0.02f, 0.95f) : new Color(DivergentEffect.FlashRed.r, DivergentEffect.FlashRed.g, DivergentEffect.FlashRed.b, 0.9f), 0.3f);
+                black ? new Color(0.05f, 0f, 0.02f, 0.95f) : new Color(DivergentEffect.FlashRed.r, DivergentEffect.FlashRed.g, DivergentEffect.FlashRed.b, 0.9f), 0.3f);
             if (UnityEngine.Random.value < 0.25f)
                 Fx.Ring(center, radius * 1.1f, radius * 2f, new Color(Gold.r, Gold.g, Gold.b, 0.35f), 0.25f);
         }
@@ -97,7 +97,7 @@ namespace JJKCards.Kits
 
             Sfx.Play("charge", 0.5f, 1.5f);
             if (!BodyVisibility.Visible(caster)) return; // hidden body: sound only
-            Vector2 at = (Vector2)caster.transform.position;
+            Vector2 at = caster.transform.position;
             Fx.Ring(at, 0.3f, 3f, Gold, 0.3f);
             Fx.Ring(at, 3.2f, 0.6f, new Color(DivergentEffect.FlashRed.r, DivergentEffect.FlashRed.g, DivergentEffect.FlashRed.b, 0.8f), 0.3f);
         }

@@ -46,7 +46,7 @@ public class VolleyNail : TechniqueObject {
         n.sr = Fx.MakeSprite("JJK_VolleyNailSprite", sprite,
             loaded != null ? Color.white : new Color(0.8f, 0.8f, 0.85f, 1f), 21, go.transform);
         // A sprite taller than it is wide gets an extra quarter turn.
-        Vector2 size = (Vector2)sprite.bounds.size;
+        Vector2 size = sprite.bounds.size;
         bool noseUp = size.y > size.x;
         float angle = Mathf.Atan2(n.dir.y, n.dir.x) * Mathf.Rad2Deg;
         n.sr.transform.localRotation = Quaternion.Euler(0f, 0f, angle + (noseUp ? 90f : 0f));
@@ -112,12 +112,12 @@ public class VolleyNail : TechniqueObject {
         bool blocked = hit.data!.block != null && hit.data.block.IsBlocking();
         NailVolleyEffect? volley = Owner!.GetComponent<NailVolleyEffect>();
         if (!blocked && volley != null) {
-            float d = Mathf.Max(0f, Plugin.VolleyDamage.Value) * volley.DamageScale(volley.Gun);
-            volley.HitPlayer(hit, dir, d, 150f, 0.2f);
+            float damage = Mathf.Max(0f, Plugin.VolleyDamage.Value) * volley.DamageScale(volley.Gun);
+            volley.HitPlayer(hit, dir, damage, 150f, 0.2f);
             // Each hit also plants Straw Doll nails when the caster has that technique.
             int n = Mathf.Clamp(Plugin.VolleyNailsPerHit.Value, 0, 4);
-            StrawDollEffect? host = Owner.GetComponent<StrawDollEffect>();
-            if (host != null) for (int i = 0; i < n; i++) host.OnBulletHit(hit, b, dir * speed);
+            StrawDollEffect? doll = Owner.GetComponent<StrawDollEffect>();
+            if (doll != null) for (int i = 0; i < n; i++) doll.OnBulletHit(hit, b, dir * speed);
             if (Once.First("volleyhit")) Plugin.Log?.LogInfo($"Nail Volley: first nail hit (player {hit.playerID}).");
         }
         NailVolleyEffect.RPCA_VolleyHit(CasterId, Id, hit.playerID, blocked);
