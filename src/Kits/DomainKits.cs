@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 using UnboundLib;
 using UnboundLib.Networking;

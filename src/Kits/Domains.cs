@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using TMPro;
 using UnboundLib;
 using UnboundLib.Networking;
 using JJKCards.Util;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using JJKCards.Core;
 using UnboundLib;
-using UnboundLib.Networking;
 using UnityEngine;
 
 namespace JJKCards.Kits

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using JJKCards.Core;
 using JJKCards.Util;
-using Photon.Pun;
 using UnboundLib;
 using UnboundLib.Networking;
 using UnityEngine;

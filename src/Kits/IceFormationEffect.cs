@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
 using JJKCards.Core;
 using JJKCards.Util;
 using UnboundLib;

@@ -2,7 +2,6 @@ using JJKCards.Core;
 using JJKCards.Util;
 using UnityEngine;
 using UnboundLib;
-using UnboundLib.Networking;
 
 namespace JJKCards.Kits
 {

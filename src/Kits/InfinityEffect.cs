@@ -1,10 +1,6 @@
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
-using UnboundLib.Networking;
-using UnboundLib;
 using UnityEngine;
-using Photon.Pun;
 using JJKCards.Util;
 using JJKCards.Core;
 

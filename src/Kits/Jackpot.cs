@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using HarmonyLib;
 using JJKCards.Core;
 using JJKCards.Util;

@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using JJKCards.Core;
 using JJKCards.Util;
-using Sonigon;
 using UnboundLib;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Photon.Pun;
 using UnityEngine;
 using JJKCards.Core;
 using JJKCards.Util;
