@@ -468,8 +468,8 @@ namespace JJKCards.Kits
         private void Shatter(Player t)
         {
             if (!IsLocal || !Alive || Nullified || !IsEnemy(t) || !t.gameObject.activeInHierarchy) return;
-            Vector2 here = (Vector2)t.transform.position - (Vector2)transform.position;
-            Vector2 from = here.sqrMagnitude > 0.01f ? here.normalized : Vector2.up;
+            Vector2 offset = (Vector2)t.transform.position - (Vector2)transform.position;
+            Vector2 from = offset.sqrMagnitude > 0.01f ? offset.normalized : Vector2.up;
             Vector2 dir = (from + Vector2.up * 0.6f).normalized;
             HitPlayer(t, dir, Mathf.Max(0f, Plugin.ShatterDamage.Value + Mathf.Max(0f, Plugin.ShatterDamagePerCopy.Value) * Copies.Extra(player, "Frame Shatter")), 0f, 0.4f);
             // Launched away from the dasher; Heavenly Restriction resists part of it.

@@ -152,7 +152,7 @@ namespace JJKCards.Kits
                 Sfx.Play("cell_tear", Mathf.Clamp(0.4f + strength * 0.02f, 0.4f, 0.85f), UnityEngine.Random.Range(0.92f, 1.12f));
             }
             if (!Core.BodyVisibility.Visible(t)) return;
-            Vector2 center = t.transform.position;
+            Vector2 at = t.transform.position;
             float r = Players.Radius(t);
             Sprite cell = Core.Fx.Sprite("moon_cell", 0.5f, 0.5f) ?? Visuals.DotSprite;
             float unit = r * 0.42f;
@@ -162,13 +162,13 @@ namespace JJKCards.Kits
                 Vector2 o = new Vector2(Mathf.Round(UnityEngine.Random.Range(-1.4f, 1.4f)),
                     Mathf.Round(UnityEngine.Random.Range(-1.4f, 1.4f))) * unit;
                 Color core = (i & 1) == 0 ? new Color(1f, 0.95f, 0.85f, 0.95f) : new Color(TearRed.r, TearRed.g, TearRed.b, 0.9f);
-                Core.Fx.Spawn(cell, center + o, 0f, unit * 0.8f, unit * 1.35f, core, 0.22f, 28);
+                Core.Fx.Spawn(cell, at + o, 0f, unit * 0.8f, unit * 1.35f, core, 0.22f, 28);
             }
             float tiltA = UnityEngine.Random.Range(0f, 180f);
-            Core.Fx.Slash(center + (Vector2)UnityEngine.Random.insideUnitCircle * r * 0.3f, tiltA, r * 2.6f, new Color(1f, 0.96f, 0.9f, 0.9f), 0.14f, 29);
+            Core.Fx.Slash(at + UnityEngine.Random.insideUnitCircle * r * 0.3f, tiltA, r * 2.6f, new Color(1f, 0.96f, 0.9f, 0.9f), 0.14f, 29);
             if (strength > 6f)
-                Core.Fx.Slash(center + (Vector2)UnityEngine.Random.insideUnitCircle * r * 0.3f, tiltA + UnityEngine.Random.Range(50f, 130f), r * 2.1f, TearRed, 0.16f, 29);
-            Core.Fx.Sparks(center, UnityEngine.Random.insideUnitCircle, 140f, Mathf.Clamp(n / 2, 2, 5), 3f, 8f, TearRed, 0.25f, 0.09f);
+                Core.Fx.Slash(at + UnityEngine.Random.insideUnitCircle * r * 0.3f, tiltA + UnityEngine.Random.Range(50f, 130f), r * 2.1f, TearRed, 0.16f, 29);
+            Core.Fx.Sparks(at, UnityEngine.Random.insideUnitCircle, 140f, Mathf.Clamp(n / 2, 2, 5), 3f, 8f, TearRed, 0.25f, 0.09f);
         }
 
         protected override void OnClose(bool natural)
@@ -215,9 +215,9 @@ namespace JJKCards.Kits
             Color cream = DomainEffect.MoonCream;
             if (moon != null)
             {
-                float pad = Mathf.Max(0.001f, radius * 0.3f * k);
+                float moonSize = Mathf.Max(0.001f, radius * 0.3f * k);
                 moon.transform.position = at + new Vector3(radius * 0.22f * k, radius * 0.55f * k + Mathf.Sin(age * 2.2f) * 0.2f, 0f);
-                moon.transform.localScale = new Vector3(pad, pad, 1f);
+                moon.transform.localScale = new Vector3(moonSize, moonSize, 1f);
                 moon.transform.rotation = Quaternion.Euler(0f, 0f, -18f + Mathf.Sin(age * 1.3f) * 4f);
                 moon.color = new Color(cream.r, cream.g, cream.b, 0.9f * f);
             }

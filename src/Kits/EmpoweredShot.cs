@@ -175,7 +175,7 @@ public class EmpowerTrail : MonoBehaviour
         timer -= Time.deltaTime;
         if (timer > 0f) return;
         timer = 0.025f;
-        JJKCards.Core.Fx.Spawn(Visuals.GlowSprite, (Vector2)transform.position, 0f, 0.7f, 0.15f,
+        JJKCards.Core.Fx.Spawn(Visuals.GlowSprite, transform.position, 0f, 0.7f, 0.15f,
             new Color(Color.r, Color.g, Color.b, 0.6f), 0.3f, 14);
     }
 

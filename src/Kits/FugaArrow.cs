@@ -122,7 +122,7 @@ namespace JJKCards.Kits
         private float age;
         private float life;
         private float nextTick;
-        private float nextEmber;
+        private float emberTimer;
         private readonly List<SpriteRenderer> flames = new List<SpriteRenderer>();
         private readonly List<float> phase = new List<float>();
 
@@ -171,10 +171,10 @@ namespace JJKCards.Kits
                 r.color = new Color(1f, 0.45f + 0.25f * along, 0.1f, 0.7f * fade);
             }
 
-            nextEmber -= dt;
-            if (nextEmber <= 0f)
+            emberTimer -= dt;
+            if (emberTimer <= 0f)
             {
-                nextEmber = 0.05f;
+                emberTimer = 0.05f;
                 Fx.Spark(center + new Vector2(Random.Range(-radius, radius) * 0.9f, Random.Range(-0.2f, 0.4f)),
                     new Vector2(Random.Range(-1f, 1f), Random.Range(3f, 7f)), 0.1f,
                     new Color(1f, 0.7f, 0.25f, 0.9f * fade), 0.45f);

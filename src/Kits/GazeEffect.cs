@@ -246,7 +246,7 @@ namespace JJKCards.Kits
 			bool lineOnScreen = onScreen && BodyVisibility.Visible(aggressor);
 			Vector2 tp = target.transform.position;
 			// The eyes circle the target just outside its body and blink now and then.
-			float ey = Players.Radius(target) + 0.55f;
+			float orbit = Players.Radius(target) + 0.55f;
 			float e = Time.time - started;
 			for (int i = 0; i < eyes.Count; i++)
 			{
@@ -254,7 +254,7 @@ namespace JJKCards.Kits
 				r.enabled = onScreen;
 				if (!onScreen) continue;
 				float a = e * 0.9f + i * Mathf.PI * 2f / Eyes;
-				r.transform.position = new Vector3(tp.x + Mathf.Cos(a) * ey, tp.y + Mathf.Sin(a) * ey * 0.8f, 0f);
+				r.transform.position = new Vector3(tp.x + Mathf.Cos(a) * orbit, tp.y + Mathf.Sin(a) * orbit * 0.8f, 0f);
 				float blink = Mathf.Repeat(e * 0.7f + i * 0.31f, 1f) > 0.94f ? 0.15f : 1f;
 				float grow = Mathf.Clamp01(e / 0.2f);
 				r.transform.localScale = new Vector3(0.55f * grow, 0.55f * grow * blink, 1f);

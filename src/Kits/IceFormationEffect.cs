@@ -78,7 +78,7 @@ namespace JJKCards.Kits
             FrostFx.For(target);
             Sfx.Play("frost", 0.3f, 1.2f + 0.1f * stacks);
             if (!BodyVisibility.Visible(target)) return;
-            Fx.Sparks((Vector2)target.transform.position, Vector2.up, 360f, 6, 2f, 6f, IceFormationEffect.Ice, 0.35f, 0.12f);
+            Fx.Sparks(target.transform.position, Vector2.up, 360f, 6, 2f, 6f, IceFormationEffect.Ice, 0.35f, 0.12f);
         }
 
         /// <summary>Everywhere: the target freezes (input locked), then stays immune for a while.</summary>
@@ -95,7 +95,7 @@ namespace JJKCards.Kits
             FrostFx.For(target);
             Sfx.Play("frost", 0.9f, 0.8f);
             if (!BodyVisibility.Visible(target)) return;
-            Vector2 at = (Vector2)target.transform.position;
+            Vector2 at = target.transform.position;
             Fx.Ring(at, 0.4f, Players.Radius(target) * 5f, IceFormationEffect.Ice, 0.3f);
             Fx.Flash(at, 3f, new Color(0.8f, 0.95f, 1f, 0.9f), 0.15f);
         }
@@ -182,7 +182,7 @@ namespace JJKCards.Kits
                 due.RemoveAt(i);
                 if (!Alive || Nullified || !IsEnemy(target) || !target.gameObject.activeInHierarchy) continue;
 
-                Vector2 at = (Vector2)target.transform.position;
+                Vector2 at = target.transform.position;
                 float radius = Players.Radius(target);
 
                 // Raycast the ice spike's column: the spire starts on the floor, never under it.

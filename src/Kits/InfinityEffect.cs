@@ -18,8 +18,8 @@ namespace JJKCards.Kits
 			if (data == null || data.dead || !data.isPlaying || Nullified) return;
 			// Each extra Infinity copy widens the radius.
 			int copies = Copies.Extra(player, "Infinity");
-			float R = Plugin.InfinityRadius.Value + Mathf.Max(0f, Plugin.InfinityRadiusPerCopy.Value) * copies + Players.Radius(player) - 0.5f;
-			float R2 = R * R;
+			float reach = Plugin.InfinityRadius.Value + Mathf.Max(0f, Plugin.InfinityRadiusPerCopy.Value) * copies + Players.Radius(player) - 0.5f;
+			float reachSq = reach * reach;
 			// And each one slows further: the slow gets another factor per copy.
 			float factor = Mathf.Clamp01(Plugin.InfinitySlow.Value) * Mathf.Pow(Mathf.Clamp01(Plugin.InfinitySlowPerCopy.Value), copies);
 			Vector2 c = transform.position;
@@ -31,7 +31,7 @@ namespace JJKCards.Kits
 				if (b.Move == null || !Bullets.IsEnemyOf(b, player) || slowed.Contains(b.Id)) continue;
 				if (b.Owner != null && b.Owner.GetComponent<DomainAmplificationEffect>() != null) continue;
 				Vector2 p = b.Go.transform.position;
-				if ((p - c).sqrMagnitude > R2) continue;
+				if ((p - c).sqrMagnitude > reachSq) continue;
 				slowed.Add(b.Id);
 				b.Move.velocity *= factor;
 				if (seen) Fx.Ring(p, 0.2f, 1.1f, new Color(0.6f, 0.9f, 1f, 0.8f), 0.25f);
