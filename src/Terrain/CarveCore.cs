@@ -12,7 +12,7 @@ namespace JJKCards.Terrain
         public const float CellSize = 0.3f;     // world units per cell
         public const int MaxCells = 40000;      // grid cell cap
         public const int MinIsland = 6;         // smallest freestanding island in cells
-        public const int MaxBoxes = 400;        // per-map quad cap
+        public const int MaxBoxes = 400;        // per-piece quad cap
 
         /// <summary>Grid dims for a bounds box. Scales are the transform scales:
         /// world extent = box size * scale.</summary>
