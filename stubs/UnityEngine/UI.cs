@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity): UI — Canvas, UIBehaviour, Graphic/Image, layout groups, ContentSizeFitter, UnityAction. Data holders; nothing is drawn or laid out.
+// Stand-in for UnityEngine (Unity): UI — Canvas, UIBehaviour, Graphic/Image, layout groups, ContentSizeFitter. Data holders; nothing is drawn or laid out.
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -69,9 +69,4 @@ namespace UnityEngine.UI
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
-}
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction(); // src only imports this namespace
 }
